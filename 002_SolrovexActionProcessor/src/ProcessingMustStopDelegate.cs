@@ -1,0 +1,9 @@
+using System;
+
+namespace Solrovex.ActionProcessor
+{
+	/// <summary>
+	/// Polled to decide whether processing must stop.
+	/// </summary>
+	public delegate Boolean ProcessingMustStopDelegate();
+}

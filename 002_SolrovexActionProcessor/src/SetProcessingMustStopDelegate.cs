@@ -1,0 +1,7 @@
+namespace Solrovex.ActionProcessor
+{
+	/// <summary>
+	/// Requests that processing stop.
+	/// </summary>
+	public delegate void SetProcessingMustStopDelegate();
+}

@@ -1,0 +1,4 @@
+using System.Reflection;
+
+[assembly: AssemblyDefaultAlias("Solrovex.Kernel")]
+[assembly: AssemblyDelaySign(false)]

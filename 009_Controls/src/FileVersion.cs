@@ -1,0 +1,3 @@
+using System.Reflection;
+
+[assembly: AssemblyFileVersion("2.0.1.0")]

@@ -1,0 +1,5 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion("2.0.1")]
+
+[assembly: AssemblyInformationalVersion("no Git data")]

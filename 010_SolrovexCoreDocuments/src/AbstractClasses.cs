@@ -1,0 +1,6 @@
+using Solrovex.Kernel;
+using Solrovex.Kernel.Serialization;
+
+namespace Solrovex.CoreDocuments
+{
+}

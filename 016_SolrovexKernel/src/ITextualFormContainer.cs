@@ -1,0 +1,9 @@
+namespace Solrovex.Kernel;
+
+/// <summary>
+/// Exposes a text form of the implementing object.
+/// </summary>
+public interface ITextualFormContainer
+{
+    string TextualForm { get; }
+}

@@ -1,0 +1,29 @@
+using Solrovex.Kernel;
+using Solrovex.Kernel.Serialization;
+
+namespace Solrovex.Serialization {
+
+    /// <summary>
+    /// Interface to a serialization algorithm that serializes documents but can't deserialize them.
+    /// </summary>
+    public interface IOneWaySerializer: ISerializationFactory {
+
+        /// <summary>
+        /// Serializes a given document to a buffer.
+        /// </summary>
+        /// <param name="serializableData">The data to be serialized, usually a document instance.</param>
+        /// <param name="rootName">The name tag for the root node of the serialized document.</param>
+        /// <returns>Returns the serialized document, or null if the given document is null.</returns>
+        /// <exception cref="ValidationException">Thrown in the event of an error.</exception>
+        byte[] SaveToBuffer(IDocument serializableData, string rootName);
+
+        /// <summary>
+        /// Serializes a given document to a file.
+        /// </summary>
+        /// <param name="serializableData">The data to be serialized, usually a document instance.</param>
+        /// <param name="rootName">The name tag for the root node of the serialized document.</param>
+        /// <param name="fileName">The file where to serialize the document.</param>
+        /// <exception cref="ValidationException">Thrown in the event of an error.</exception>
+        void SaveToFile(IDocument serializableData, string rootName, string fileName);
+    }
+}
