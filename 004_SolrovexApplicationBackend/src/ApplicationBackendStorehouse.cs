@@ -163,6 +163,7 @@ namespace Solrovex.ApplicationBackend
          if (transaction.CollectFirstSpeckle(PortableTypes.FindAllDerived(typeof(Vault)), new SpeckleFilters(remoteFilter), "ProcessingIdentityContainers", SheafLocks.None, null, new SpeckleFilterIdentifiers("Vault.EntityName#4")) != null)
          {
             throw new ValidationException("Can't delete the account because there is a vault with the same UPN fingerprint, which means that the account's remote peer is actually the local peer.",
+               null, null,
                new ExceptionDetail("Account locator", accountLocator));
          }
 
@@ -588,7 +589,7 @@ namespace Solrovex.ApplicationBackend
             includeSheafs, signatureVerifierSheaf, out signingSheafs,
             out identityPublishers, out identities))
          {
-            throw new ValidationException("No potential signers of the attesting document were found.", new ExceptionDetail("Attesting document locator", attestingDocument.InstanceLocator));
+            throw new ValidationException("No potential signers of the attesting document were found.", null, null, new ExceptionDetail("Attesting document locator", attestingDocument.InstanceLocator));
          }
 
          LocatorTimes ownerLocatorTimes = new LocatorTimes();
@@ -724,6 +725,7 @@ namespace Solrovex.ApplicationBackend
             if (throwIfMissing)
             {
                throw new ValidationException("The account is missing.",
+                  null, null,
                   new ExceptionDetail("Account locator", accountLocator));
             }
             return null;
@@ -737,6 +739,7 @@ namespace Solrovex.ApplicationBackend
          if (localVault == null)
          {
             throw new ValidationException("The vault is missing.",
+               null, null,
                new ExceptionDetail("Local UPN fingerprint", account.LocalUpnFingerprint));
          }
 
@@ -748,6 +751,7 @@ namespace Solrovex.ApplicationBackend
          if (remotePresenter == null)
          {
             throw new ValidationException("The presenter is missing.",
+               null, null,
                new ExceptionDetail("Remote UPN fingerprint", account.RemoteUpnFingerprint));
          }
 
@@ -756,6 +760,7 @@ namespace Solrovex.ApplicationBackend
          if (remoteTally == null)
          {
             throw new ValidationException("The tally is missing.",
+               null, null,
                new ExceptionDetail("Remote UPN fingerprint", account.RemoteUpnFingerprint));
          }
 
@@ -904,6 +909,7 @@ namespace Solrovex.ApplicationBackend
             if (account == null)
             {
                throw new ValidationException("The account is missing.",
+                  null, null,
                   new ExceptionDetail("Account locator", accountLocator));
             }
 
@@ -912,6 +918,7 @@ namespace Solrovex.ApplicationBackend
             if (tallySheaf == null)
             {
                throw new ValidationException("The tally is missing.",
+                  null, null,
                   new ExceptionDetail("Remote UPN fingerprint", account.RemoteUpnFingerprint));
             }
 
@@ -920,6 +927,7 @@ namespace Solrovex.ApplicationBackend
             if (vaultSheaf == null)
             {
                throw new ValidationException("The vault is missing.",
+                  null, null,
                   new ExceptionDetail("Local UPN fingerprint", account.LocalUpnFingerprint));
             }
 
@@ -1004,6 +1012,7 @@ namespace Solrovex.ApplicationBackend
             if (localVault == null)
             {
                throw new ValidationException("The vault is missing.",
+                  null, null,
                   new ExceptionDetail("Vault locator", vaultLocator));
             }
 
@@ -1459,7 +1468,7 @@ namespace Solrovex.ApplicationBackend
          Presenter remotePresenter = SerializationUtils.LoadFromFile(openFileDialog.FileName, typeof(Presenter), out dummySerializer) as Presenter; 
          if (remotePresenter == null)
          {
-            throw new ValidationException("Failed to load the presenter.", new ExceptionDetail("File name", openFileDialog.FileName));
+            throw new ValidationException("Failed to load the presenter.", null, null, new ExceptionDetail("File name", openFileDialog.FileName));
          }
 
          return ActionProcessorStorehouseUtils.AddAccountFromPresenter(storehouseProvider, vaultLocator, remotePresenter, null, TallyApprovals.PreApproved, null);
@@ -1543,6 +1552,7 @@ namespace Solrovex.ApplicationBackend
             if (ActionProcessorStorehouseUtils.HasVaultWithUpn(transaction, remoteUpn))
             {
                throw new ValidationException("Can't queue an action request to create an account because a vault with the same UPN exists.",
+                  null, null,
                   new ExceptionDetail("Remote UPN", remoteUpn.ToString()));
             }
 
@@ -1556,6 +1566,7 @@ namespace Solrovex.ApplicationBackend
             if (queuedAccountCreationRequest != null)
             {
                throw new ValidationException("Won't queue an action request to create an account because an action request for the same local UPN fingerprint and remote UPN exists.", 
+                  null, null, 
                   new ExceptionDetail("Local UPN fingerprint", localIdentity.Upn.Fingerprint), new ExceptionDetail("Remote UPN", remoteUpn.ToString()), 
                   new ExceptionDetail("Action request type", queuedAccountCreationRequest.GetType().FullName));
             }
@@ -2355,6 +2366,7 @@ namespace Solrovex.ApplicationBackend
          if (!localUpnFingerprint.Equals(localIdentity.Upn.Fingerprint))
          {
             throw new ValidationException("The UPN fingerprint of the sender is different than the UPN fingerprint of the identity of the local peer.",
+               null, null,
                new ExceptionDetail("Sender UPN fingerprint", localUpnFingerprint), new ExceptionDetail("Local identity UPN fingerprint", localIdentity.Upn.Fingerprint));
          }
 
@@ -2365,6 +2377,7 @@ namespace Solrovex.ApplicationBackend
             if (Directory.Exists(attachedFileName.AbsoluteFileName))
             {
                throw new ValidationException("Folders may not be attached to a letter.",
+                  null, null,
                   new ExceptionDetail("File name", attachedFileName.AbsoluteFileName));
             }
          }
@@ -2569,6 +2582,7 @@ namespace Solrovex.ApplicationBackend
          if (senderTally == null)
          {
             throw new ValidationException("Can't import the letter because the tally is missing. It's possible that you are not the intended recipient.",
+               null, null,
                new ExceptionDetail("Sender UPN fingerprint", letter.InitiatorUpnFingerprint));
          }
          // The true argument makes these calls throw on expiry rather than return a flag, so an

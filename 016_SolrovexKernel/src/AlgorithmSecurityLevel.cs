@@ -9,6 +9,10 @@ namespace             Solrovex.Kernel
     {
         Normal,
         Strong,
-        Strongest
+        Strongest,
+
+        High = Strong,
+        Maximum = Strongest,
+        Ultimate = Strongest
     }
 }

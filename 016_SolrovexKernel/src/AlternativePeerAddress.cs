@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 using Solrovex.Kernel.Serialization;
-using SD = Solrovex.Kernel.Serialization.Serialize;
+using SD = Solrovex.Kernel.Serialization.SerializeAttribute;
 
 namespace Solrovex.Kernel {
 

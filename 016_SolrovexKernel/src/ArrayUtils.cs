@@ -4,7 +4,7 @@ namespace Solrovex.Kernel
 {
     public static class ArrayUtils
     {
-        public static bool HasContent(Array array)
+        public static bool HasContent(this Array array)
         {
             return (array != null && array.Length > 0);
         }
@@ -12,7 +12,7 @@ namespace Solrovex.Kernel
         /// <summary>
         /// Null and empty are treated alike.
         /// </summary>
-        public static bool NoContent(Array array)
+        public static bool NoContent(this Array array)
         {
             return (array == null || array.Length <= 0);
         }

@@ -21,7 +21,7 @@ namespace Solrovex.Kernel
         {
             // GetEntryAssembly is null when hosted from unmanaged code. The getter then throws
             // until a caller sets ApplicationAssembly.
-            ApplicationAssembly = Assembly.GetEntryAssembly();
+            _ApplicationAssembly = Assembly.GetEntryAssembly();
         }
 
         /// <summary>

@@ -28,6 +28,13 @@ namespace Solrovex.Kernel
         }
 
         /// <summary>
+        /// Writing mode with the default size prefix and the deep text encoding.
+        /// </summary>
+        public BinaryNodeStream() : this(0, KernelUtils.GetDeepTextEncoding())
+        {
+        }
+
+        /// <summary>
         /// Reading mode: no text encoding is set, so writing strings or enums through this instance
         /// fails the encoding check.
         /// </summary>

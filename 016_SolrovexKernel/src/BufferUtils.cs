@@ -9,12 +9,12 @@ namespace Solrovex.Kernel
     /// </summary>
     public static class BufferUtils
     {
-        public static bool HasContent(Byte[] buffer)
+        public static bool HasContent(this Byte[] buffer)
         {
             return buffer != null && buffer.Length > 0;
         }
 
-        public static bool NoContent(Byte[] buffer)
+        public static bool NoContent(this Byte[] buffer)
         {
             return buffer == null || buffer.Length == 0;
         }

@@ -16,9 +16,17 @@ namespace Solrovex.Kernel {
 		/// <summary>
 		/// Initializes a new instance of the <see cref="ValidationException"/> class.
 		/// </summary>
-		public ValidationException(string message, Exception exception = null, string errorContext = null, params ExceptionDetail[] details) : base(message, exception, details) {
+		public ValidationException(string message, Exception exception = null, string errorContext = null, params ExceptionDetail[] logFields) : base(message, exception, logFields) {
 			// Optional; null means no context decorates the message.
 			ErrorContext = errorContext;
+		}
+
+		/// <summary>
+		/// Adds a detail and returns this exception, so it can be thrown in the same expression.
+		/// </summary>
+		public ValidationException SetDetail(string name, Locator locator) {
+			Details.Add(new ExceptionDetail(name, locator));
+			return this;
 		}
 		/// <summary>
 		/// Gets the text description of the context to be used to decorate the <see cref="BaseException.PublicMessage"/> shown to the user.  e.g.: Validating XYZ (a file size, a date, etc.)

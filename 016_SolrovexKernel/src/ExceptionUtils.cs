@@ -137,7 +137,7 @@ namespace Solrovex.Kernel
             return false;
         }
 
-        public static bool IsCritical(Exception exception)
+        public static bool IsCritical(this Exception exception)
         {
             while (exception != null)
             {
@@ -188,7 +188,7 @@ namespace Solrovex.Kernel
             return null;
         }
 
-        public static bool HasException<TException>(Exception exception) where TException : Exception
+        public static bool HasException<TException>(this Exception exception) where TException : Exception
         {
             return (FindException<TException>(exception) != null);
         }
@@ -229,7 +229,7 @@ namespace Solrovex.Kernel
                                            typeof(StackOverflowException));
         }
 
-        public static Exception FindFatalCrossServiceException(Exception exception)
+        public static Exception FindFatalCrossServiceException(this Exception exception)
         {
             while (exception != null)
             {
@@ -252,7 +252,7 @@ namespace Solrovex.Kernel
         /// <summary>
         /// Critical exceptions count as aborts too, so callers stop instead of retrying.
         /// </summary>
-        public static bool IsAbort(Exception exception)
+        public static bool IsAbort(this Exception exception)
         {
             while (exception != null)
             {
@@ -346,7 +346,7 @@ namespace Solrovex.Kernel
         /// Rethrows with the original stack trace kept. For a non-null argument it never returns;
         /// the return is only reached for null, so callers can write "throw PreserveStackTrace(e)".
         /// </summary>
-        public static Exception PreserveStackTrace(Exception exception)
+        public static Exception PreserveStackTrace(this Exception exception)
         {
             if (exception != null)
             {

@@ -92,7 +92,7 @@ namespace Solrovex.Kernel {
     }
 
 
-    public override IEnumerator GetEnumerator() {
+    public override IEnumerator<TItem> GetEnumerator() {
       return Items.Values.GetEnumerator();
     }
 

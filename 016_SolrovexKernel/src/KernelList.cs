@@ -53,7 +53,7 @@ namespace Solrovex.Kernel {
 		/// <summary>
 		/// Gets an enumerator that provides access to each of the items of this enumerable collection.
 		/// </summary>
-		public override IEnumerator GetEnumerator() {
+		public override IEnumerator<TItem> GetEnumerator() {
 			return Items.GetEnumerator();
 		}
 

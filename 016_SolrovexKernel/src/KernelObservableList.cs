@@ -1,6 +1,7 @@
 namespace Solrovex.Kernel {
 	using System;
 	using System.Collections;
+	using System.Collections.Generic;
 	using System.Collections.Specialized;
 	using System.ComponentModel;
 	using Solrovex.Kernel.Serialization;
@@ -8,7 +9,7 @@ namespace Solrovex.Kernel {
 	/// <summary>
 	/// Root type of lower layer implementation of lists that otherwise don't implement <see cref="IBindingList"/>.
 	/// </summary>
-	public abstract class KernelObservableList<TItem> : NotifyPropertyChanged, INotifyCollectionChanged, IKernelObservableList, IItemTypeAwareList, IDocument, IPortableType, IEnumerable where TItem : class {
+	public abstract class KernelObservableList<TItem> : NotifyPropertyChanged, INotifyCollectionChanged, IKernelObservableList, IItemTypeAwareList, IDocument, IPortableType, IEnumerable<TItem> where TItem : class {
 
 		/// <summary>
 		/// The name of the <see cref="Count"/> property.
@@ -121,7 +122,9 @@ namespace Solrovex.Kernel {
 		/// <summary>
 		/// Gets an enumerator that provides access to each of the items of this enumerable collection.
 		/// </summary>
-		public abstract IEnumerator GetEnumerator();
+		public abstract IEnumerator<TItem> GetEnumerator();
+
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
 		/// <summary>
 		/// Adds a new item to the list.

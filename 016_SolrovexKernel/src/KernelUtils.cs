@@ -45,7 +45,7 @@ namespace Solrovex.Kernel
         /// <param name="lifetimeMax">Lifetime maximum in minutes.</param>
         /// <param name="throwIfExpired">Whether to throw an exception if the element has expired, otherwise return true.</param>
         /// <returns>True if the element has expired, False otherwise.</returns>
-        public static bool HasExpired(IExpirableAlgorithm expirableAlgorithm, int lifetimeMax = 0, bool throwIfExpired = true)
+        public static bool HasExpired(this IExpirableAlgorithm expirableAlgorithm, int lifetimeMax = 0, bool throwIfExpired = true)
         {
             ValidationUtils.ObjectHasContent(expirableAlgorithm, "expirableAlgorithm");
 

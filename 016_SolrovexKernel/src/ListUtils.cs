@@ -4,21 +4,21 @@ namespace Solrovex.Kernel
 {
     public static class ListUtils
     {
-        public static bool HasContent(IKernelObservableList list)
+        public static bool HasContent(this IKernelObservableList list)
         {
             return (list != null && list.Count > 0);
         }
-        public static bool HasContent(ICollection list)
+        public static bool HasContent(this ICollection list)
         {
             return (list != null && list.Count > 0);
         }
 
-        public static bool NoContent(IKernelObservableList list)
+        public static bool NoContent(this IKernelObservableList list)
         {
             return (list == null || list.Count <= 0);
         }
 
-        public static bool NoContent(ICollection list)
+        public static bool NoContent(this ICollection list)
         {
             return (list == null || list.Count <= 0);
         }

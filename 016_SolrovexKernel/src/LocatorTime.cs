@@ -1,6 +1,6 @@
 using System;
 using Solrovex.Kernel.Serialization;
-using SD = Solrovex.Kernel.Serialization.Serialize;
+using SD = Solrovex.Kernel.Serialization.SerializeAttribute;
 
 namespace Solrovex.Kernel {
   /*****************************************************************************

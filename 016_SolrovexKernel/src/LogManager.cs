@@ -236,7 +236,7 @@ namespace Solrovex.Kernel {
 		/// Adds a record to the log file based on the supplied information.
 		/// </summary>
 		/// <returns><c>true</c> if the record was added to the log, <c>false</c> otherwise.</returns>
-		public static bool Add(string message, Exception exception, LogRecordModes logMode, bool save) {
+		public static bool Add(string message, Exception exception, LogRecordModes logMode = LogRecordModes.Error, bool save = false) {
 			// Mode, message and exception are taken as given; both fields go to the end of the
 			// record.
 			return Add(new LogRecord(-1, false, logMode) {
@@ -283,7 +283,7 @@ namespace Solrovex.Kernel {
 		/// <summary>
 		/// Adds a debug record to the log file if <see cref="LogDebugMessages"/> is set.
 		/// </summary>
-		public static void DebugAdd(string message, LogRecordFields recordFields) {
+		public static void DebugAdd(string message, LogRecordFields recordFields = null) {
 			if (!LogDebugMessages)
 				return;
 			var logRecord = new LogRecord(-1, true, LogRecordModes.Info) {

@@ -7,5 +7,8 @@ public enum LogRecordFieldPriorities
 {
     Beginning = 0,
     Middle = 1,
-    End = 2
+    End = 2,
+
+    High = Beginning,
+    Normal = Middle
 }

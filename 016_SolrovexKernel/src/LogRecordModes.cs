@@ -7,5 +7,13 @@ public enum LogRecordModes
 {
     Error = 0,
     Warning = 1,
-    Info = 2
+    Info = 2,
+
+    /// <summary>
+    /// The names some callers use for the modes above.
+    /// </summary>
+    None = Error,
+    Self = Warning,
+    TakeExceptionMessage = Warning,
+    Verbose = Info
 }

@@ -1,5 +1,5 @@
 using Solrovex.Kernel.Serialization;
-using SD = Solrovex.Kernel.Serialization.Serialize;
+using SD = Solrovex.Kernel.Serialization.SerializeAttribute;
 
 namespace Solrovex.Kernel {
   /*****************************************************************************

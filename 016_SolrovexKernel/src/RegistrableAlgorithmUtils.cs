@@ -41,7 +41,7 @@ namespace Solrovex.Kernel {
     public static IParsingAlgorithm GetParser(object data, Type ancestorType) {
       ValidationUtils.BufferOrText(data, "data");
 
-      Type[] types = RegistrableAlgorithms.FindAllGlobal(ancestorType);
+      var types = RegistrableAlgorithms.FindAllGlobal(ancestorType);
       foreach (Type type in types) {
         MethodInfo method = null;
 

@@ -113,12 +113,17 @@ public static class TextUtils
    /// <summary>
    /// Determines whether the specified text is neither null nor empty.
    /// </summary>
-   public static bool HasContent(string text) => text != null && (text.Length > 0);
+   public static bool HasContent(this string text) => text != null && (text.Length > 0);
 
    /// <summary>
    /// Determines whether the specified text either null or empty.
    /// </summary>
-   public static bool NoContent(string text) => text == null || text.Length <= 0;
+   public static bool NoContent(this string text) => text == null || text.Length <= 0;
+
+   /// <summary>
+   /// Formats the text with the arguments, as <see cref="string.Format(string, object[])"/> does.
+   /// </summary>
+   public static string FormatText(this string format, params object[] args) => string.Format(format, args);
 
    /// <summary>
    /// Determines whether the specified texts are equal. Not case sensitive.
@@ -430,7 +435,7 @@ public static class TextUtils
    /// <returns>
    /// The beginning of <paramref name="text"/>. Default to the whole text.
    /// </returns>
-   public static string GetBeginning(string text, int sizeMax, bool reduceMultipleConsecutiveLineBreaks, int lineCountMax, string textHasMoreContentSuffix)
+   public static string GetBeginning(string text, int sizeMax, bool reduceMultipleConsecutiveLineBreaks, int lineCountMax, string textHasMoreContentSuffix = null)
    {
       if (NoContent(text) || sizeMax <= 0)
          return text;
@@ -529,7 +534,7 @@ public static class TextUtils
    /// <param name="text">
    /// The text to add. No text to add when null or empty.
    /// </param>
-   public static void AddWithLineBreaks(StringBuilder sb, int lineBreakCount, string text)
+   public static void AddWithLineBreaks(StringBuilder sb, int lineBreakCount, string text = null)
    {
       ValidationUtils.ObjectHasContent(sb);
       ValidationUtils.Integer(lineBreakCount, 0, Int32.MaxValue);
@@ -965,7 +970,7 @@ public static class TextUtils
    /// <param name="text">
    /// The raw text to convert.
    /// </param>
-   public static string EscapeXml(string text)
+   public static string EscapeXml(this string text)
    {
       if (TextUtils.NoContent(text))
          return text;
@@ -1046,7 +1051,7 @@ public static class TextUtils
       if (TextUtils.NoContent(url))
          return null;
 
-      if (ValidationUtils.Text(url, -1, -1, TextValidations.Url) != null)
+      if (ValidationUtils.Text(url, -1, -1, TextValidations.Url, null, null, null, false) != null)
          return null;
 
       return PrefixUrl(url);

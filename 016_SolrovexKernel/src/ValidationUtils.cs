@@ -60,6 +60,34 @@ namespace              Solrovex.Kernel
             throw exception;
         }
 
+        /// <summary>
+        /// Returns the reason the text breaks one of the rule flags, or null.
+        /// </summary>
+        private static string GetTextRulesReason(string data, TextValidations rules)
+        {
+            if ((rules & TextValidations.NonWhitespaceOnly) != 0 && data.Trim().Length <= 0) { return "The text has only whitespaces."; }
+            if ((rules & TextValidations.NoLeadingWhiteSpace) != 0 && Char.IsWhiteSpace(data[0])
+                || (rules & TextValidations.NoTrailingWhiteSpace) != 0 && Char.IsWhiteSpace(data[data.Length - 1])) { return MarginWhitespaceTextReasonTemplate; }
+            foreach (char c in data)
+            {
+                if ((rules & TextValidations.NoWhitespace) != 0 && Char.IsWhiteSpace(c)
+                    || (rules & TextValidations.NoControlCharacters) != 0 && Char.IsControl(c)) { return string.Format(InvalidCharTextReasonTemplate, c); }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Whether the character belongs to one of the character class flags, which are allowed beside the kind's own characters.
+        /// </summary>
+        private static bool IsInTextClasses(char c, TextValidations rules)
+        {
+            return (rules & TextValidations.Digits) != 0 && Char.IsDigit(c)
+                || (rules & TextValidations.Punctuation) != 0 && Char.IsPunctuation(c)
+                || (rules & TextValidations.Space) != 0 && c == ' '
+                || (rules & TextValidations.Underscore) != 0 && c == '_'
+                || (rules & TextValidations.BracesAndParenthesis) != 0 && "(){}[]".IndexOf(c) >= 0;
+        }
+
         //
         // PUBLIC.
         //
@@ -85,15 +113,19 @@ namespace              Solrovex.Kernel
             string errorContext,
             Object errorControl = null,
             Object errorPresenter = null,
-            bool throwIfInvalid = true
+            bool throwOnEmpty = true,
+            bool allowNull = false
         )
         {
+            bool throwIfInvalid = throwOnEmpty;
+            TextValidations rules = contentType & ~TextValidations.KindMask;
+            contentType &= TextValidations.KindMask;
             string message;
             if (data == null)
             {
                 // Only -2 and below mark the text as optional; -1 still rejects null and only
                 // picks the default minimum later.
-                if (sizeMin <= -2)
+                if (sizeMin <= -2 || allowNull)
                 {
                     return null; // No problem, the text is optional.
                 }
@@ -173,6 +205,16 @@ namespace              Solrovex.Kernel
             }
 
             #endregion
+
+            message = GetTextRulesReason(data, rules);
+            if (message != null)
+            {
+                if (!throwIfInvalid)
+                {
+                    return message;
+                }
+                ThrowException(message, errorContext, errorControl, errorPresenter);
+            }
 
             #region Common invariants to all character validations.
 
@@ -325,6 +367,10 @@ namespace              Solrovex.Kernel
                     }
                     ThrowException(message, errorContext, errorControl, errorPresenter);
                 }
+                if (IsInTextClasses(c, rules))
+                {
+                    continue;
+                }
                 // From here onwards some characters may or not be unicode-based characters depending on the text content type.
                 switch (contentType)
                 {
@@ -469,20 +515,20 @@ namespace              Solrovex.Kernel
             return null;
         }
 
-        public static void TextHasContent(string data, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void TextHasContent(this string text, string argumentName = null, object errorControl = null, object errorPresenter = null)
         {
-            if (TextUtils.NoContent(data)) { ThrowException("The text has no content.", errorContext, errorControl, errorPresenter); }
+            if (TextUtils.NoContent(text)) { ThrowException("The text has no content.", argumentName, errorControl, errorPresenter); }
         }
 
-        public static void ObjectHasContent(object data, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void ObjectHasContent(object obj, string argumentName = null, object errorControl = null, object errorPresenter = null)
         {
-            if (data == null) { ThrowException("The object is missing.", errorContext, errorControl, errorPresenter); }
+            if (obj == null) { ThrowException("The object is missing.", argumentName, errorControl, errorPresenter); }
         }
 
-        public static void ObjectType<TObject>(object data, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void ObjectType<TObject>(object obj, string argumentName, object errorControl = null, object errorPresenter = null)
         {
-            if (data == null) { ThrowException(string.Format("The object whose type must be \"{0}\" is missing.", typeof(TObject).FullName), errorContext, errorControl, errorPresenter); return; }
-            if (!typeof(TObject).IsInstanceOfType(data)) { ThrowException(string.Format("The object of type \"{0}\" must be of type \"{1}\".", data.GetType().FullName, typeof(TObject).FullName), errorContext, errorControl, errorPresenter); }
+            if (obj == null) { ThrowException(string.Format("The object whose type must be \"{0}\" is missing.", typeof(TObject).FullName), argumentName, errorControl, errorPresenter); return; }
+            if (!typeof(TObject).IsInstanceOfType(obj)) { ThrowException(string.Format("The object of type \"{0}\" must be of type \"{1}\".", obj.GetType().FullName, typeof(TObject).FullName), argumentName, errorControl, errorPresenter); }
         }
 
         public static void ObjectType<TObject1, TObject2>(object data, string errorContext, object errorControl = null, object errorPresenter = null)
@@ -534,7 +580,7 @@ namespace              Solrovex.Kernel
             }
         }
 
-        public static void ArrayHasContent(System.Array data, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void ArrayHasContent(System.Array data, string errorContext = null, object errorControl = null, object errorPresenter = null)
         {
             if (ArrayUtils.NoContent(data)) { ThrowException("The array has no content.", errorContext, errorControl, errorPresenter); }
         }
@@ -566,27 +612,27 @@ namespace              Solrovex.Kernel
             }
         }
 
-        public static void ListHasContent(IKernelObservableList data, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void ListHasContent(IKernelObservableList data, string errorContext = null, object errorControl = null, object errorPresenter = null)
         {
             if (ListUtils.NoContent(data)) { ThrowException("The list has no content.", errorContext, errorControl, errorPresenter); }
         }
 
-        public static void ListHasContent(System.Collections.ICollection data, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void ListHasContent(System.Collections.ICollection data, string errorContext = null, object errorControl = null, object errorPresenter = null)
         {
             if (ListUtils.NoContent(data)) { ThrowException("The list has no content.", errorContext, errorControl, errorPresenter); }
         }
 
-        public static void Integer(int data, int dataMin, int dataMax, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void Integer(int data, int dataMin, int dataMax, string errorContext = null, object errorControl = null, object errorPresenter = null)
         {
             if (data < dataMin || data > dataMax) { ThrowException(string.Format("The integer data {0} is outside the required bounds [{1}...{2}].", data, dataMin, dataMax), errorContext, errorControl, errorPresenter); }
         }
 
-        public static void Integer(long data, long dataMin, long dataMax, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void Integer(long data, long dataMin, long dataMax, string errorContext = null, object errorControl = null, object errorPresenter = null)
         {
             if (data < dataMin || data > dataMax) { ThrowException(string.Format("The integer data {0} is outside the required bounds [{1}...{2}].", data, dataMin, dataMax), errorContext, errorControl, errorPresenter); }
         }
 
-        public static void Integer(UInt64 data, UInt64 dataMin, UInt64 dataMax, string errorContext, object errorControl = null, object errorPresenter = null)
+        public static void Integer(UInt64 data, UInt64 dataMin, UInt64 dataMax, string errorContext = null, object errorControl = null, object errorPresenter = null)
         {
             if (data < dataMin || data > dataMax) { ThrowException(string.Format("The integer data {0} is outside the required bounds [{1}...{2}].", data, dataMin, dataMax), errorContext, errorControl, errorPresenter); }
         }

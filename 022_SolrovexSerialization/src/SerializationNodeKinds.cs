@@ -18,6 +18,8 @@ namespace Solrovex.Serialization {
         /// <summary>
         /// It's a scalar or a simple value.
         /// </summary>
-        Scalar = 2
+        Scalar = 2,
+
+        ScalarData = Scalar
     };
 }

@@ -371,9 +371,9 @@ namespace Solrovex.XmlSerialization
             formattedSerializationName
             =
               SerializationUtils.FormatSerializationListItemName(
-              propertyName: serializationName,
-              itemName: listItemName,
-              itemIndex: listItemIndex);
+              parentName: serializationName,
+              listItemName: listItemName,
+              itemsCounter: listItemIndex);
           }
 
           else
@@ -519,9 +519,9 @@ namespace Solrovex.XmlSerialization
             serializableData,
             RootSerializableData,
             IsHashSerializer,
-            fullPropertyName: out foundPropName,
+            serializationName: out foundPropName,
             listItemName: out foundListItemName,
-            valueToSerialize: out foundValue))
+            propValue: out foundValue))
         {
           CandidatePropCount++;
           continue;
@@ -534,8 +534,8 @@ namespace Solrovex.XmlSerialization
         =
           IsHashSerializer
           ? SerializationUtils.FormatSerializationName(
-            propertyName: serializationName,
-            itemName: foundPropName)
+            parentName: serializationName,
+            propName: foundPropName)
           : foundPropName;
 
         ProcessObject(

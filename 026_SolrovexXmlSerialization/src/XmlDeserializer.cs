@@ -354,7 +354,7 @@ namespace Solrovex.XmlSerialization
       {
         if (propInfo.CanRead && propInfo.CanWrite)
         {
-          if (SerializationUtils.CheckDeserializeAttribute(propInfo, out bool optional, out string name, out string mustValidate, out object enumFallbackValue))
+          if (SerializationUtils.CheckDeserializeAttribute(propInfo, out bool required, out string name, out string mustValidate, out object enumFallbackValue))
           {
             Type contentType;
             XmlNode next;
@@ -372,7 +372,7 @@ namespace Solrovex.XmlSerialization
 
             if (propNode == null)
             {
-              if (!optional)
+              if (required)
               {
                 throw new ValidationException(
                   $"The property \"{propInfo.Name}\" from class \"{classType.FullName}\" must have a value in the document which is being deserialized, but it has none.");

@@ -1,0 +1,33 @@
+using System;
+using System.IO;
+using Solrovex.Kernel;
+
+namespace Solrovex.Tests
+{
+    /// <summary>
+    /// Does what the program's start does before anything runs: the build information that the log
+    /// needs, and the registration of the application's assemblies, which the program finds from its
+    /// entry assembly and a test host can't.
+    /// </summary>
+    internal static class TestSetup
+    {
+        private static bool Done;
+
+        public static void Init()
+        {
+            lock (typeof(TestSetup))
+            {
+                if (Done)
+                    return;
+                Done = true;
+                AssemblyUtils.ApplicationBuildInfo = new Solrovex.BuildInfo.LibrariesBuildInfo();
+                foreach (var file in Directory.GetFiles(Path.GetDirectoryName(typeof(TestSetup).Assembly.Location), "Solrovex.*.dll"))
+                {
+                    var assembly = System.Reflection.Assembly.LoadFrom(file);
+                    PortableTypes.RegisterGlobal(assembly);
+                    RegistrableAlgorithms.RegisterGlobal(assembly);
+                }
+            }
+        }
+    }
+}
