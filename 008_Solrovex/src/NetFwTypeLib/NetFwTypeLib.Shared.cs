@@ -5,7 +5,6 @@ namespace NetFwTypeLib
 
 	// NET_FW_ACTION_ enumeration
 
-	[System.Runtime.InteropServices.TypeIdentifierAttribute("58FBCF7C-E7A9-467C-80B3-FC65E8FCCA08", "NetFwTypeLib.NET_FW_ACTION_")]
 	public enum NET_FW_ACTION_
 	{
 		/// <summary>
@@ -19,7 +18,6 @@ namespace NetFwTypeLib
 
 	// NET_FW_IP_PROTOCOL_ enumeration
 
-	[System.Runtime.InteropServices.TypeIdentifierAttribute("58FBCF7C-E7A9-467C-80B3-FC65E8FCCA08", "NetFwTypeLib.NET_FW_IP_PROTOCOL_")]
 	public enum NET_FW_IP_PROTOCOL_
 	{
 		/// <summary>
@@ -33,7 +31,6 @@ namespace NetFwTypeLib
 
 	// NET_FW_PROFILE_TYPE2_
 
-	[System.Runtime.InteropServices.TypeIdentifierAttribute("58FBCF7C-E7A9-467C-80B3-FC65E8FCCA08", "NetFwTypeLib.NET_FW_PROFILE_TYPE2_")]
 	public enum NET_FW_PROFILE_TYPE2_
 	{
 		/// <summary>
@@ -48,7 +45,6 @@ namespace NetFwTypeLib
 
 	// NET_FW_RULE_DIRECTION_ enumeration
 
-	[System.Runtime.InteropServices.TypeIdentifierAttribute("58FBCF7C-E7A9-467C-80B3-FC65E8FCCA08", "NetFwTypeLib.NET_FW_RULE_DIRECTION_")]
 	public enum NET_FW_RULE_DIRECTION_
 	{
 		/// <summary>
@@ -64,10 +60,18 @@ namespace NetFwTypeLib
 
 	#region Interfaces
 
+	// INetFwMgr interface
+
+	[System.Runtime.InteropServices.Guid("F7898AF5-CAC4-4632-A2EC-DA06E5111AF2")]
+	[System.Runtime.InteropServices.ComImport()]
+	public interface INetFwMgr
+	{
+		// No member is called: the manager is only created.
+	}
+
 	// INetFwPolicy2 interface
 
 	[System.Runtime.InteropServices.Guid("98325047-C671-4174-8D81-DEFCD3F03186")]
-	[System.Runtime.InteropServices.TypeIdentifierAttribute()]
 	[System.Runtime.InteropServices.ComImport()]
 	public interface INetFwPolicy2
 	{
@@ -121,7 +125,6 @@ namespace NetFwTypeLib
 	// INetFwRule interface
 
 	[System.Runtime.InteropServices.Guid("AF230D27-BABA-4E42-ACED-F524F22CFCE2")]
-	[System.Runtime.InteropServices.TypeIdentifierAttribute()]
 	[System.Runtime.InteropServices.ComImport()]
 	public interface INetFwRule
 	{
@@ -353,7 +356,6 @@ namespace NetFwTypeLib
 	// INetFwRules interface
 
 	[System.Runtime.InteropServices.Guid("9C4C6277-5027-441E-AFAE-CA1F542DA009")]
-	[System.Runtime.InteropServices.TypeIdentifierAttribute()]
 	[System.Runtime.InteropServices.ComImport()]
 	public interface INetFwRules : System.Collections.IEnumerable
 	{

@@ -62,19 +62,14 @@ namespace Solrovex.ConfigureFirewall {
 
 		private static INetFwMgr GetManager() {
 
-			// The second argument suppresses an exception when the ProgID is not registered.
-			var type = Type.GetTypeFromProgID(ManagerProgId, false);
-
-			return (INetFwMgr)Activator.CreateInstance(type);
+			return (INetFwMgr)Microsoft.VisualBasic.Interaction.CreateObject(ManagerProgId);
 		}
 
 		// Policy
 
 		private static INetFwPolicy2 GetPolicy() {
 
-			var type = Type.GetTypeFromProgID(PolicyProgId);
-
-			return (INetFwPolicy2)Activator.CreateInstance(type);
+			return (INetFwPolicy2)Microsoft.VisualBasic.Interaction.CreateObject(PolicyProgId);
 		}
 
 		#endregion
@@ -115,6 +110,18 @@ namespace Solrovex.ConfigureFirewall {
 
 		// Policy
 
+		public bool IsEnabledForPrivateProfile() {
+			return Policy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE];
+		}
+
+		public bool IsEnabledForDomainProfile() {
+			return Policy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN];
+		}
+
+		public bool IsEnabledForPublicProfile() {
+			return Policy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC];
+		}
+
 		public bool PrivateInboundConnectionsBlocked() {
 			return Policy.get_BlockAllInboundTraffic(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE);
 		}
@@ -154,8 +161,7 @@ namespace Solrovex.ConfigureFirewall {
 			}
 			else {
 				Console.WriteLine(string.Format("The {0} rule \"{1}\" will be added.", directionName, ruleName));
-				var type = Type.GetTypeFromProgID(RuleProgId);
-				rule = (INetFwRule)Activator.CreateInstance(type);
+				rule = (INetFwRule)Microsoft.VisualBasic.Interaction.CreateObject(RuleProgId);
 				isNewRule = true;
 			}
 
