@@ -8,6 +8,14 @@ namespace Solrovex.Crypto
         /// <summary>
         /// Cipher block chaning mode.
         /// </summary>
-        Cbc
+        Cbc,
+        /// <summary>
+        /// Each block is processed alone, with no feedback from the previous one (electronic codebook); the salt is not used.
+        /// </summary>
+        SerialNoFeedback,
+        /// <summary>
+        /// The same as <see cref="Cbc"/>.
+        /// </summary>
+        CBC = Cbc
     }
 }

@@ -1,10 +1,13 @@
 using System;
 using Solrovex.Kernel;
+using Solrovex.Kernel.Serialization;
 
 namespace Solrovex.Crypto.Asymmetric
 {
     public abstract class AsymmAlg :
-        IMutableAlgorithm
+        IMutableAlgorithm,
+        IDocument,
+        IPortableType
     {
         #region IRegistrableAlgorithm
 

@@ -11,7 +11,8 @@ namespace Solrovex.Crypto.Asymmetric
     /// </summary>
     public abstract class AsymmPaddingAlg :
         IImmutableAlgorithm,
-        IExpirableAlgorithm
+        IExpirableAlgorithm,
+        IPortableType
     {
         #region IExpirableAlgorithm
 

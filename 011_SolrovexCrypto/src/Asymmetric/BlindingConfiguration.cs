@@ -1,3 +1,4 @@
+using Solrovex.Kernel;
 using Solrovex.Kernel.Serialization;
 using Solrovex.Crypto.Asymmetric.Math;
 
@@ -7,7 +8,8 @@ namespace Solrovex.Crypto.Asymmetric
     /// An overload that takes a BlindingConfiguration, not an override of object.Equals.
     /// </summary>
     public abstract class BlindingConfiguration :
-        IDocument
+        IDocument,
+        IPortableType
     {
         #region BlindingConfiguration
 

@@ -7,7 +7,7 @@ namespace Solrovex.Crypto.Asymmetric
     /// <summary>
     /// Base of encryption and signing paddings, exposing their text encoding and hash algorithm.
     /// </summary>
-    public interface IAsymmPaddingAlg : IImmutableAlgorithm, IDocument
+    public interface IAsymmPaddingAlg : IImmutableAlgorithm, IExpirableAlgorithm, IDocument
     {
         TextEncoding TextEncoding
         {

@@ -268,7 +268,7 @@ public abstract class RsaAlg : AsymmAlg
         try
         {
             lop?.Progress(0.0, "Starting key pair generation...", true);
-            int bits = checked(base.AlgSizeBits / 2);
+            int bits = checked(this.AlgSizeBits / 2);
             int num = bits;
             // Exponents below 3 fall back to ExponentDef (65537); the cast to uint keeps the value
             // positive when it becomes a BigInteger.
@@ -284,11 +284,11 @@ public abstract class RsaAlg : AsymmAlg
             }
             while (QBigInteger % EBigInteger == 1u || PBigInteger == QBigInteger);
             MBigInteger = PBigInteger * QBigInteger;
-            // Two primes of bits/2 each can yield a product one bit short of AlgSizeBits; that key
-            // is rejected rather than retried.
-            if (MBigInteger.GetBitCount() != base.AlgSizeBits)
+            // GeneratePrime sets the two top bits of each prime, so the product has exactly
+            // AlgSizeBits; any other size is rejected rather than retried.
+            if (MBigInteger.GetBitCount() != this.AlgSizeBits)
             {
-                throw new ValidationException($"The size of the public modulus of the key pair has {MBigInteger.GetBitCount()} bits instead of {base.AlgSizeBits} bits.");
+                throw new ValidationException($"The size of the public modulus of the key pair has {MBigInteger.GetBitCount()} bits instead of {this.AlgSizeBits} bits.");
             }
             lop?.Progress(0.0, "Generating other parameters...", true);
             BigInteger bigInteger = PBigInteger - (BigInteger)1u;

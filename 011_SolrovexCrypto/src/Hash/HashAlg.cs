@@ -1,5 +1,6 @@
 using System;
 using Solrovex.Kernel;
+using Solrovex.Kernel.Serialization;
 
 namespace Solrovex.Crypto.Hash
 {
@@ -9,7 +10,9 @@ namespace Solrovex.Crypto.Hash
     /// </summary>
     public abstract class HashAlg :
         IImmutableAlgorithm,
-        IProgressionAlgorithm
+        IProgressionAlgorithm,
+        IDocument,
+        IPortableType
     {
         #region IRegistrableAlgorithm
 

@@ -4,7 +4,7 @@ using Solrovex.Kernel;
 using Solrovex.Kernel.Serialization;
 
 namespace Solrovex.Crypto.Mac {
-	public abstract class MacAlg: IImmutableAlgorithm {
+	public abstract class MacAlg: IImmutableAlgorithm, IDocument, IPortableType {
 		private HashAlg _HashAlg;
 
 		public abstract DateTime ExpirationTime { get; }

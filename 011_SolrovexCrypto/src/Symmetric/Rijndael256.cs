@@ -6,6 +6,8 @@ namespace Solrovex.Crypto.Symmetric {
 
 		public Rijndael256 (SymmPaddings padding, SymmChainings chaining): base (padding, chaining) { }
 
+		public Rijndael256 (SymmPaddings padding): base (padding, SymmChainings.Cbc) { }
+
 		public override int AlgSizeBits => 256;
 
 		/// <summary>

@@ -3,7 +3,7 @@ using Solrovex.Kernel;
 using Solrovex.Kernel.Serialization;
 
 namespace Solrovex.Crypto.Symmetric {
-	public abstract class SymmAlg: IImmutableAlgorithm {
+	public abstract class SymmAlg: IImmutableAlgorithm, IDocument, IPortableType {
 		private SymmPaddings _Padding;
 		private SymmChainings _Chaining;
 

@@ -159,9 +159,15 @@ namespace Solrovex.Crypto.Symmetric {
 					}
 					break;
 				case SymmPaddings.Iso10126:
-					// ISO 10126 always adds one more block, even for aligned input, so the last
-					// byte can always be read back as the padding length.
+				case SymmPaddings.PKCS7:
+					// ISO 10126 and PKCS7 always add one more block, even for aligned input, so the
+					// last byte can always be read back as the padding length.
 					outputBlockCount += algSize;
+					break;
+				case SymmPaddings.ZeroVectorForFilling:
+					if (inputRemainingCount != 0) {
+						outputBlockCount += algSize;
+					}
 					break;
 				default:
 					throw ValidationUtils.Unhandled (this.Padding, "Padding");
@@ -183,17 +189,25 @@ namespace Solrovex.Crypto.Symmetric {
 			byte padding = (byte)checked ( algSize - inputRemainingCount );
 			switch (this.Padding) {
 				case SymmPaddings.None:
+				case SymmPaddings.ZeroVectorForFilling:
 					break;
 				case SymmPaddings.Iso10126:
 					RandomFill (outputBuffer, checked ( outputBuffer.Length - padding ), checked ( padding - 1 ));
 					outputBuffer[ checked ( outputBuffer.Length - 1 ) ] = padding;
-					// The tail of the plaintext is written in front of the padding and the
-					// assembled block is encrypted in place.
-					Buffer.BlockCopy (inputBuffer, inputOffset, outputBuffer, currentOffset, inputRemainingCount);
-					this.TransformBlocks (outputBuffer, currentOffset, algSize, outputBuffer, currentOffset);
+					break;
+				case SymmPaddings.PKCS7:
+					for (int p = outputBuffer.Length - padding; p < outputBuffer.Length; p++) {
+						outputBuffer[ p ] = padding;
+					}
 					break;
 				default:
 					throw ValidationUtils.Unhandled (this.Padding, "Padding");
+			}
+			// The tail of the plaintext is written in front of the padding (or the zeros) and the
+			// assembled block is encrypted in place.
+			if (outputBlockCount > 0) {
+				Buffer.BlockCopy (inputBuffer, inputOffset, outputBuffer, currentOffset, inputRemainingCount);
+				this.TransformBlocks (outputBuffer, currentOffset, algSize, outputBuffer, currentOffset);
 			}
 			return outputBuffer;
 		}
@@ -233,8 +247,15 @@ namespace Solrovex.Crypto.Symmetric {
 				case SymmPaddings.None:
 					break;
 				case SymmPaddings.Iso10126:
+				case SymmPaddings.PKCS7:
 					ValidationUtils.Integer (padding, 1, algSize, "padding");
 					outputBlockCount -= padding;
+					// PKCS7 padding bytes all hold the padding length, so a changed one is refused.
+					for (int p = outputBlockCount; this.Padding == SymmPaddings.PKCS7 && p < outputBuffer.Length; p++) {
+						if (outputBuffer[ p ] != padding) {
+							throw new ValidationException ($"The PKCS7 padding of the decrypted data is invalid.");
+						}
+					}
 					break;
 			}
 			if (outputBlockCount > 0) {
@@ -271,6 +292,9 @@ namespace Solrovex.Crypto.Symmetric {
 			switch (this.Chaining) {
 				case SymmChainings.CBC:
 					this.CbcChaining (input, output);
+					break;
+				case SymmChainings.SerialNoFeedback:
+					this.ProcessBlock (input, output);
 					break;
 				default:
 					throw ValidationUtils.Unhandled (this.Chaining, "Chaining");
