@@ -31,5 +31,23 @@ public enum ActionProcessingStates
     /// Content has been fully imported.
     /// </summary>
     [Description("Imported")]
-    RecipientImported = 5
+    RecipientImported = 5,
+
+    // The names callers use for the states above: not processed yet, to be retried, failed for
+    // good, delivered, and finished.
+    Unknown = Pending,
+    CreatedNoRequestSent = Pending,
+    ReadyToBegin = Pending,
+    MustRetry = Retry,
+    Retrying = Retry,
+    InProgress = Retry,
+    RequestSentNoReplyReceived = Retry,
+    Failed = Error,
+    Obstructed = Error,
+    RequestDeniedOrAnsweredNoOrError = Error,
+    Certified = Sent,
+    RequestCompleteNoRepliesSent = Sent,
+    ReplyCompleteAndSent = Sent,
+    Processed = Received,
+    Completed = RecipientImported
 }

@@ -6,6 +6,7 @@ using Solrovex.Kernel;
 using Solrovex.PeerDocuments;
 using Solrovex.Serialization;
 using Solrovex.Storehouse;
+using static Solrovex.PeerDocuments.DataCollectionNames;
 using System;
 
 namespace Solrovex.ActionProcessor
@@ -67,7 +68,7 @@ namespace Solrovex.ActionProcessor
                     new SpeckleFilters(searchFilterA),
                     nameof(Photos),
                     SheafLocks.TakeNoLocks,
-                    ref photoHasher) as Photo;
+                    out photoHasher) as Photo;
             }
 
             // The communication ticket needs a stricter level, trustworthy or better, than the
@@ -117,7 +118,7 @@ namespace Solrovex.ActionProcessor
             }
 
             IDeserializer vaultHasher = null;
-            Vault vault = transaction.LoadSheaf(vaultLocator, nameof(ProcessingIdentityContainers), typeof(Vault), SheafLocks.TakeNoLocks, ref vaultHasher) as Vault;
+            Vault vault = transaction.LoadSheaf(vaultLocator, nameof(ProcessingIdentityContainers), typeof(Vault), SheafLocks.TakeNoLocks, out vaultHasher) as Vault;
             if (vault == null)
             {
                 throw new ValidationException(
@@ -168,7 +169,7 @@ namespace Solrovex.ActionProcessor
                             new SpeckleFilters(searchFilterA),
                             nameof(ProcessingIdentityContainers),
                             SheafLocks.TakeReadWriteLocks,
-                            ref vaultHasher) as Presenter;
+                            out vaultHasher) as Presenter;
 
                         if (oldPresenter != null)
                         {
@@ -267,7 +268,7 @@ namespace Solrovex.ActionProcessor
                                 nameof(ProcessingIdentityContainers),
                                 typeof(Tally),
                                 SheafLocks.TakeReadWriteLocks,
-                                ref vaultHasher) as Tally;
+                                out vaultHasher) as Tally;
                             // On an existing tally the approval and name are left as they were;
                             // only the request validity and the address overrides change.
                             tally.ActionRequestValidity = presenter.Appendix.ActionRequestValidity;
@@ -340,7 +341,7 @@ namespace Solrovex.ActionProcessor
                     new SpeckleFilters(searchFilter),
                     nameof(Ephemerids),
                     SheafLocks.TakeNoLocks,
-                    ref hasher) as Ephemerid;
+                    out hasher) as Ephemerid;
 
                 transaction.Commit();
 
@@ -378,7 +379,7 @@ namespace Solrovex.ActionProcessor
                     new SpeckleFilters(searchFilter),
                     nameof(Ephemerids),
                     SheafLocks.TakeReadWriteLocks,
-                    ref hasher) as Ephemerid;
+                    out hasher) as Ephemerid;
                 bool exists = ephemerid != null;
                 if (!exists)
                 {
@@ -448,7 +449,7 @@ namespace Solrovex.ActionProcessor
                     new SpeckleFilters(searchFilter),
                     nameof(ProcessingIdentityContainers),
                     SheafLocks.TakeReadWriteLocks,
-                    ref hasher) as Tally;
+                    out hasher) as Tally;
                 // A revoked recipient without a tally throws, and the transaction is rolled back.
                 ValidationUtils.ObjectHasContent(tally, nameof(tally));
                 // Expiry is checked against the tally's own validity before the peer is

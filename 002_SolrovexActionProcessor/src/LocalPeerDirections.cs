@@ -14,6 +14,24 @@ namespace Solrovex.ActionProcessor
 		/// <summary>
 		/// Shown as "Imported" wherever the description attribute is read.
 		/// </summary>
-		[Description("Imported")]RecipientImported
+		[Description("Imported")]RecipientImported,
+
+		/// <summary>
+		/// A letter not sent yet.
+		/// </summary>
+		Draft,
+
+		/// <summary>
+		/// Either direction, when a caller asks for any.
+		/// </summary>
+		Both,
+
+		// The names callers use for the directions above.
+		Sender = Initiator,
+		Outbound = Initiator,
+		To = Initiator,
+		Inbound = Recipient,
+		From = Recipient,
+		Remote = Recipient
 	}
 }

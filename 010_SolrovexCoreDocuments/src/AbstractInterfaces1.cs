@@ -15,6 +15,27 @@ namespace Solrovex.CoreDocuments
         void CollectIdentities(Dictionary<Locator, IIdentityPublisher> identityPublishers, Dictionary<Locator, PublicIdentity> identities);
     }
 
+    /// <summary>
+    /// An identity that the local user names, such as an own vault or a contact's tally.
+    /// </summary>
+    public interface ILocallyNamedIdentity
+    {
+    }
+
+    /// <summary>
+    /// A document that an <see cref="EncryptedEnvelope"/> can carry encrypted.
+    /// </summary>
+    public interface IEncryptableDocument : IDocument
+    {
+    }
+
+    /// <summary>
+    /// The clear-text document an <see cref="EncryptedEnvelope"/> can carry beside the encrypted one.
+    /// </summary>
+    public interface IUnencryptedDocument : IDocument
+    {
+    }
+
     public interface ILocallyNamedPublicProcessingIdentitySheaf : IPublicProcessingIdentitySheaf, ILocallyNamedIdentity
     {
     }
@@ -65,7 +86,7 @@ namespace Solrovex.CoreDocuments
     /// <summary>
     /// A stored record with a lock, an update version, and creation and update times.
     /// </summary>
-    public interface ISheaf : ILocatable, IDocument, IEncryptableDocument
+    public interface ISheaf : ILocatable, IDocument, IEncryptableDocument, IExpirableAlgorithm
     {
         SheafLocks StorehouseLock { get; }
         byte[] SheafUpdateVersion { get; }
@@ -116,6 +137,12 @@ namespace Solrovex.CoreDocuments
     /// </summary>
     public enum SheafLocks
     {
-        Shared, Update, Exclusive
+        Shared, Update, Exclusive,
+
+        // The names callers use: reads take the shared lock, reads meant for a later write the
+        // update lock, and writes the exclusive lock.
+        SharedLock = Shared, None = Shared, Read = Shared, SelfRead = Shared, Share = Shared, TakeNoLocks = Shared, Unchanged = Shared,
+        UpdateLock = Update, TakeReadWriteLocks = Update, PreventRemoval = Update,
+        ExclusiveLock = Exclusive, Write = Exclusive, SelfWrite = Exclusive, X = Exclusive
     }
 }

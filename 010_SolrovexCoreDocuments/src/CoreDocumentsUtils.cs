@@ -24,7 +24,7 @@ namespace Solrovex.CoreDocuments
         /// <param name="identities">The identities.</param>
         /// <exception cref="ArgumentNullException">Thrown when a required argument is
         /// <c>null</c>.</exception>
-        public static void CollectIdentities(Sheafs sheafs, bool includeRemotelyNamed,
+        public static void CollectIdentities(this Sheafs sheafs, bool includeRemotelyNamed,
           System.Collections.Generic.Dictionary<Locator, IIdentityPublisher> identityPublishers,
           System.Collections.Generic.Dictionary<Locator, PublicIdentity> identities)
         {
@@ -71,7 +71,7 @@ namespace Solrovex.CoreDocuments
         /// <param name="identities">The identities.</param>
         /// <exception cref="ArgumentNullException">Thrown when a required argument is
         /// <c>null</c>.</exception>
-        public static void CollectPrivateIdentities(Sheafs sheafs,
+        public static void CollectPrivateIdentities(this Sheafs sheafs,
           System.Collections.Generic.Dictionary<Locator, PrivateIdentity> identities)
         {
             ValidationUtils.ObjectHasContent(identities, nameof(identities));
@@ -102,7 +102,7 @@ namespace Solrovex.CoreDocuments
         /// <exception cref="ArgumentInvalidException">Thrown when one or more arguments
         /// have invalid values.</exception>
         public static bool HasIdentityWithUpnFingerprint(
-          ILocallyNamedPublicProcessingIdentitySheaf sheaf, Locators upnFingerprints)
+          this ILocallyNamedPublicProcessingIdentitySheaf sheaf, Locators upnFingerprints)
         {
             ValidationUtils.ObjectHasContent(sheaf, nameof(sheaf));
             ValidationUtils.ObjectHasContent(upnFingerprints, nameof(upnFingerprints));

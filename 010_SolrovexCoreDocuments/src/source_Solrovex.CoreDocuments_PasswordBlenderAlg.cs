@@ -103,7 +103,7 @@ namespace Solrovex.CoreDocuments
 		/// </summary>
 		protected abstract long GetRealStrength(int strength);
 
-		public abstract byte[] GenerateBlendedPassword(byte[] salt, object password, bool useStrength);
+		public abstract byte[] GenerateBlendedPassword(byte[] salt, object password, bool useStrength = true);
 
 		#endregion
 	}

@@ -110,7 +110,7 @@ namespace Solrovex.CoreDocuments
 			}
 		}
 
-		[Serialize]
+		[Serialize(MustBeDeserialized = false)]
 		public Locator GroupUpnFingerprint
 		{
 			get { return _GroupUpnFingerprint; }

@@ -6,7 +6,6 @@ using Solrovex.Crypto;
 using Solrovex.Crypto.Asymmetric;
 using Solrovex.Crypto.Mac;
 using Solrovex.Kernel;
-using Solrovex.Kernel.Cryptography;
 using Solrovex.Kernel.Serialization;
 using Solrovex.Serialization;
 
@@ -195,7 +194,7 @@ namespace Solrovex.CoreDocuments
 		/// Range: any.
 		/// Allows null.
 		/// </param>
-		public virtual void Sign(PrivateIdentity privateIdentity, SignatureAuthenticatedInfo sigAuthInfo)
+		public virtual void Sign(PrivateIdentity privateIdentity, SignatureAuthenticatedInfo sigAuthInfo = null)
 		{
 			ValidationUtils.ObjectHasContent(privateIdentity, nameof(privateIdentity));
 

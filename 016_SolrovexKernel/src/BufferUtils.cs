@@ -139,7 +139,7 @@ namespace Solrovex.Kernel
         /// Treats buffer[offset..offset+size) as a little-endian counter: the lowest index carries
         /// into the next one. For example, {FF,FF,01} becomes {00,00,02}.
         /// </summary>
-        public static void Increment(Byte[] buffer, Int32 offset, Int32 size, Boolean allowOverflow)
+        public static void Increment(Byte[] buffer, Int32 offset, Int32 size, Boolean allowOverflow = false)
         {
             ValidationUtils.ObjectHasContent(buffer, nameof(buffer));
             ValidationUtils.Integer(offset, 0, (buffer.Length - 1), nameof(offset));

@@ -274,7 +274,7 @@ namespace Solrovex.Kernel
         /// exception's message and details, outermost first. Only the top-level exception is
         /// checked for ErrorContext.
         /// </summary>
-        public static string GetPresenterMessage(string message, Exception exception, bool onlyCrossService)
+        public static string GetPresenterMessage(string message, Exception exception, bool onlyCrossService = false)
         {
             if (exception == null)
             {

@@ -556,7 +556,7 @@ namespace              Solrovex.Kernel
             System.Array data,
             int sizeMin,
             int sizeMax,
-            string errorContext,
+            string errorContext = null,
             object errorControl = null,
             object errorPresenter = null
         )

@@ -3,7 +3,6 @@ using Solrovex.Kernel;
 using Solrovex.Kernel.Serialization;
 using Solrovex.CoreDocuments;
 using Solrovex.Crypto;
-using Solrovex.Crypto.Formatters;
 
 namespace Solrovex.PeerDocuments
 {

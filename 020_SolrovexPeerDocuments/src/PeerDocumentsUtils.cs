@@ -12,19 +12,19 @@ namespace Solrovex.PeerDocuments
     {
         #region Methods
 
-        public static bool IsBlockedPeer(TallyApprovals approval)
+        public static bool IsBlockedPeer(this TallyApprovals approval)
         {
             return approval < TallyApprovals.Yellow;
         }
 
 
-        public static bool IsKnownPeer(TallyApprovals approval)
+        public static bool IsKnownPeer(this TallyApprovals approval)
         {
             return approval >= TallyApprovals.Green;
         }
 
 
-        public static bool RemotePeerMayRunLocalCommandLines(TallyApprovals approval)
+        public static bool RemotePeerMayRunLocalCommandLines(this TallyApprovals approval)
         {
             return approval >= TallyApprovals.Blue;
         }

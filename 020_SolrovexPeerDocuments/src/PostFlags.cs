@@ -25,4 +25,11 @@ public enum PostFlags
 	/// Deleted letter (not completely deleted).
 	/// </summary>
 	Trash
+,	/// <summary>
+	/// The labels a letter gets from its quick flag keys.
+	/// </summary>
+	none
+,	flagged
+,	moved
+,	nonspam
 }

@@ -38,4 +38,17 @@ public enum TallyApprovals
 	/// Anonymous, unused.
 	/// </summary>
 ,	White
+	/// <summary>
+	/// The names callers use for the approvals above: a mischievous or untrusted peer is blocked,
+	/// a pending, normal or cordial one may use the services, an accepted one is known.
+	/// </summary>
+,	Mischievous = Red
+,	UntrustedPeer = Red
+,	Pending = Blue
+,	Normal = Blue
+,	Cordial = Blue
+,	Accepted = Green
+,	PreApproved = Green
+,	UserApproved = Green
+,	Trustworthy = Green
 }

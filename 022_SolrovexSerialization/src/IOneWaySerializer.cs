@@ -15,7 +15,7 @@ namespace Solrovex.Serialization {
         /// <param name="rootName">The name tag for the root node of the serialized document.</param>
         /// <returns>Returns the serialized document, or null if the given document is null.</returns>
         /// <exception cref="ValidationException">Thrown in the event of an error.</exception>
-        byte[] SaveToBuffer(IDocument serializableData, string rootName);
+        byte[] SaveToBuffer(IDocument serializableData, string rootName = null);
 
         /// <summary>
         /// Serializes a given document to a file.

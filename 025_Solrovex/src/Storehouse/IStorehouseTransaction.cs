@@ -49,9 +49,9 @@ namespace Solrovex.Storehouse
         /// </summary>
         IKernelObservableList CollectSpeckles(PortableTypes sheafTypes, SpeckleFilters seekFilters, string storehouseRealm, CollectPaging paging, IKernelObservableList collectedSpeckles, Type collectedSpeckleType, SpeckleFilterIdentifiers loadFilterIdentifiers);
 
-        Speckle CollectFirstSpeckle(PortableTypes sheafTypes, SpeckleFilters seekFilters, string storehouseRealm, SheafLocks speckleLock, Type collectedSpeckleType, SpeckleFilterIdentifiers loadFilterIdentifiers);
+        Speckle CollectFirstSpeckle(PortableTypes sheafTypes, SpeckleFilters seekFilters, string storehouseRealm, SheafLocks speckleLock = SheafLocks.None, Type collectedSpeckleType = null, SpeckleFilterIdentifiers loadFilterIdentifiers = null);
 
-        Speckle LoadSpeckle(Locator storehouseKey, string storehouseRealm, SheafLocks speckleLock, Type loadedSpeckleType, SpeckleFilterIdentifiers loadFilterIdentifiers);
+        Speckle LoadSpeckle(Locator storehouseKey, string storehouseRealm, SheafLocks speckleLock = SheafLocks.None, Type loadedSpeckleType = null, SpeckleFilterIdentifiers loadFilterIdentifiers = null);
 
         /// <summary>
         /// Tells whether a stored summary for the key also has a full sheaf behind it.
@@ -110,6 +110,16 @@ namespace Solrovex.Storehouse
     {
         DoesntExist,
         IsIdentical,
-        IsDifferent
+        IsDifferent,
+
+        // The names callers use for the modes above.
+        None = DoesntExist,
+        Bad = IsIdentical,
+        Equal = IsIdentical,
+        ExistsSame = IsIdentical,
+        ExistingEqual = IsIdentical,
+        Different = IsDifferent,
+        ExistsDifferent = IsDifferent,
+        ExistingDifferent = IsDifferent
     }
 }

@@ -393,7 +393,7 @@ namespace Solrovex.Storehouse
             {
                 IDeserializer fileDeserializer = null;
                 SymmEncryptedEnvelope envelope = Serialization.SerializationUtils.LoadFromFile(
-                    FileName, typeof(SymmEncryptedEnvelope), ref fileDeserializer) as SymmEncryptedEnvelope;
+                    FileName, typeof(SymmEncryptedEnvelope), out fileDeserializer) as SymmEncryptedEnvelope;
 
                 ValidationUtils.ObjectHasContent(envelope, "see");
                 // The salt stored in the envelope is combined with the current password to rebuild
@@ -401,7 +401,7 @@ namespace Solrovex.Storehouse
                 byte[] userPassword = envelope.PasswordBlenderAlg.GenerateBlendedPassword(
                     envelope.Salt, HeaderUserPassword, true);
                 IDeserializer envelopeDeserializer = null;
-                EncryptedEnvelope.LoadFromEnvelope(envelope, userPassword, typeof(StorehouseHeader), ref envelopeDeserializer);
+                EncryptedEnvelope.LoadFromEnvelope(envelope, userPassword, typeof(StorehouseHeader), out envelopeDeserializer);
                 StorehouseHeader header = envelope.EncryptableDocument as StorehouseHeader;
 
                 ValidationUtils.ObjectType<StorehouseHeader>(header, "header");

@@ -276,7 +276,7 @@ namespace Solrovex.Storehouse
 
             try
             {
-                TConfiguration result = LoadConfiguration<TConfiguration>(transaction, sheafLock);
+                TConfiguration result = (TConfiguration)transaction.LoadConfiguration(sheafLock);
                 transaction.Commit();
                 return result;
             }
