@@ -6,7 +6,7 @@ using Solrovex.Kernel;
 using Solrovex.PeerDocuments;
 using Solrovex.Serialization;
 using Solrovex.Storehouse;
-using static Solrovex.PeerDocuments.DataCollectionNames;
+using static Solrovex.Storehouse.StorehouseRealms;
 using System;
 
 namespace Solrovex.ActionProcessor

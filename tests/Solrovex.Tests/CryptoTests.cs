@@ -32,8 +32,6 @@ namespace Solrovex.Tests
         static CryptoTests()
         {
             TestSetup.Init();
-            EntropyPool.SetInstance(new Mash(new Utf8(), new Sha512(), new Rijndael256(SymmPaddings.PKCS7)));
-            EntropyPool.SetContainsRealEntropy();
         }
 
         private static byte[] Hex(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();

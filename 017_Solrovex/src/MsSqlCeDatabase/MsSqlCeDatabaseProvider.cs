@@ -102,7 +102,7 @@ namespace Solrovex.MsSqlCeDatabase {
             // transaction.
             ValidationUtils.ObjectHasContent( connection, "connection", null, null );
             ValidationUtils.ObjectHasContent( transaction, "transaction", null, null );
-            return new SqlCeCommand() { Connection = connection, Transaction = transaction, CommandTimeout = AccessTyped.CommandTimeout, CommandType = CommandType.Text };
+            return new SqlCeCommand() { Connection = (SqlCeConnection)connection, Transaction = (SqlCeTransaction)transaction, CommandTimeout = AccessTyped.CommandTimeout, CommandType = CommandType.Text };
         }
 
         public override void AddCommandParam( DbCommand dbCommand, string paramName, DbType dbType, bool isNullable, object paramValue ) {

@@ -27,6 +27,16 @@ namespace Solrovex.Controls
         public const string FullSizedNoPreviewFileName = @"pack://application:,,,/Solrovex.Resources;component/Images/FullSized/NoPreview.png";
         public const string ThumbSizedNoPreviewFileName = @"pack://application:,,,/Solrovex.Resources;component/Images/ThumbSized/NoPreview.png";
 
+        //Storehouse file name shown by PasswordWindow
+
+        /// <summary>
+        /// -2 lets the name be null or empty (PasswordWindow's callers pass none); a name given is
+        /// then at least 1 character long.
+        /// </summary>
+        public const int StorehouseFileMinimumNameLength = -2;
+        public const int StorehouseFileMaximumNameLength = 259;
+        public const TextValidations StorehouseFileNameValidations = TextValidations.FileName;
+
         //Alignment
 
         public const double TinyLabelColumnWidth = 110;

@@ -115,17 +115,18 @@ public partial class EditSingleLineNoteWindow : EditNoteWindow
 	/// <param name="readOnly">See '<see cref="Note"/>'</param>
 	/// <param name="contentType">See '<see cref="Note"/>'</param>
 	/// <param name="mustHaveContent">See '<see cref="Note"/>'</param>
-	/// <param name="noteSizeMax">See '<see cref="Note"/>'</param>
+	/// <param name="maxNoteTextLength">See '<see cref="Note"/>'</param>
 	/// <returns>result is null if user did not execute '<see cref="AcceptChanges()"/>' by clicking
 	/// 'Save' or by pressing 'Enter'
 	/// </returns>
+	/// <remarks>The defaults ask for a short text to type, e.g. to confirm a deletion.</remarks>
 	public static string ShowDialog(string customTitle,
 		string comment,
-		string note,
-		bool readOnly,
-		TextValidations contentType,
-		bool mustHaveContent,
-		int noteSizeMax)
+		string note = null,
+		bool readOnly = false,
+		TextValidations contentType = TextValidations.NonWhitespaceOnly,
+		bool mustHaveContent = true,
+		int maxNoteTextLength = 100)
 	{
 		EditSingleLineNoteWindow window = new EditSingleLineNoteWindow(customTitle,
 			comment,
@@ -133,7 +134,7 @@ public partial class EditSingleLineNoteWindow : EditNoteWindow
 			readOnly,
 			contentType,
 			mustHaveContent,
-			noteSizeMax);
+			maxNoteTextLength);
 
 		// A cancelled dialog returns null, which the caller can tell apart from an empty note
 		// accepted when 'mustHaveContent' is false.

@@ -5,7 +5,14 @@ namespace Solrovex.Controls
         Error,
         Info,
         Query,
-        Warning
+        Warning,
+
+        // The names callers use for the modes above.
+        Default = Error,
+        YesNo = Query,
+        Confirm = Query,
+        QuestionYesNo = Query,
+        QueryNoQuestions = Query
     }
 
     /// <summary>
@@ -25,7 +32,12 @@ namespace Solrovex.Controls
     {
         Cancel,
         Left,
-        Right
+        Right,
+
+        // The names callers use for the results above.
+        First = Left,
+        Choice1 = Left,
+        Second = Right
     }
 
     public enum TooltipWindowModes
@@ -34,7 +46,14 @@ namespace Solrovex.Controls
         Info,
         Warning,
         Image,
-        CachedImage
+        CachedImage,
+
+        // The names callers use for the modes above.
+        Success = Done,
+        OnceMouseScrollsOnly = Done,
+        Information = Info,
+        Error = Warning,
+        WhileMouseOver = Image
     }
 
     public enum TextOnImageAlignments
@@ -47,6 +66,28 @@ namespace Solrovex.Controls
     {
         Normal,
         Minimized,
-        Hidden
+        Hidden,
+
+        // The names callers use for the visibilities above.
+        Visible = Normal,
+        Minimize = Minimized,
+        Hide = Hidden,
+        InTray = Hidden,
+        Invisible = Hidden,
+        NotVisible = Hidden
+    }
+
+    /// <summary>
+    /// What closing the main window does. None, first, is the default: the window stays open.
+    /// </summary>
+    public enum ApplicationCloseModes
+    {
+        None,
+        Cancel,
+        Close,
+        CloseApplication,
+        CheckForQuestion,
+        Manual,
+        CceptedMinimize
     }
 }

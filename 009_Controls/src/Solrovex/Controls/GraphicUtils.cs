@@ -371,15 +371,15 @@ namespace Solrovex.Controls
       formattedText.MaxTextWidth = frameWidth;
       // (4) position text on image (use right or center alignment)
       formattedText.TextAlignment = toiCfg.FrameAlignment ==
-       FrameAlignment.Left ? TextAlignment.Center : TextAlignment.Right;
+       TextOnImageAlignments.BottomCenter ? TextAlignment.Center : TextAlignment.Right;
       // The work area is clamped to the destination, so the text stays inside the rendered bitmap.
       int destinationRight = Math.Min(checked((int)workArea.Right),
        destinationWidth);
       int destinationBottom = Math.Min(checked((int)workArea.Bottom),
        destinationHeight);
-      // Left places the box centred in the space left of the clamped right edge. Otherwise it is
-      // right-aligned, inset by the horizontal margin.
-      int left = toiCfg.FrameAlignment==FrameAlignment.Left ?
+      // BottomCenter places the box centred in the space left of the clamped right edge. Otherwise
+      // it is right-aligned, inset by the horizontal margin.
+      int left = toiCfg.FrameAlignment==TextOnImageAlignments.BottomCenter ?
        checked(destinationRight-frameWidth)/2 :
        checked(destinationRight-horizontalMargin-frameWidth);
       // The top is chosen so the last line ends verticalMargin above the bottom. Multi-line text
@@ -1074,7 +1074,7 @@ namespace Solrovex.Controls
     /// <param name="quality">quality (zero or negative value to convert
     /// transparent pixel formats to an opaque one)</param>
     /// <returns>clipboard image</returns>
-    public static BitmapSource GetClipboardImage(int quality)
+    public static BitmapSource GetClipboardImage(int quality = 0)
       {
       var bsImageSource = Clipboard.GetImage();
       // A positive quality or an empty clipboard returns the clipboard image unchanged.

@@ -320,9 +320,10 @@ namespace Solrovex.Controls
             return image.KeyFrames[0].Value as BitmapSource;
         }
 
-        public static BitmapSource GetCachedOrLoadFirstFrame (string fileName, bool loadFullSize)
+        public static BitmapSource GetCachedOrLoadFirstFrame (string fileName, bool loadFullSize = true)
         {
-            // With no group given, the file name is used as its own group.
+            // With no group given, the file name is used as its own group. Full size fits a 192 x 192
+            // peer photo, which is what callers without a size load.
             return GetCachedOrLoadFirstFrame (fileName, fileName, loadFullSize);
         }
 
@@ -338,11 +339,11 @@ namespace Solrovex.Controls
             }
         }
 
-        public static void RemoveCached (Strings fileNames, bool removeFullSize)
+        public static void RemoveCached (Strings fileNames, bool thumb)
         {
             ValidationUtils.ObjectHasContent (fileNames, nameof (fileNames));
 
-            ImagePreviews cachedPreviews = removeFullSize ? FullSizedCachedPreviews : ThumbSizedCachedPreviews;
+            ImagePreviews cachedPreviews = thumb ? ThumbSizedCachedPreviews : FullSizedCachedPreviews;
             lock (CachedPreviewsLock)
             {
                 foreach (string fileName in fileNames)
@@ -369,7 +370,7 @@ namespace Solrovex.Controls
             return resultFullSized | resultThumbSized ;
         }
 
-        public static bool RemoveCachedFromGroup (Locator groupIdentifier, bool onlyNoPreviews)
+        public static bool RemoveCachedFromGroup (Locator groupIdentifier, bool onlyNoPreviews = false)
         {
             ValidationUtils.ObjectHasContent (groupIdentifier, nameof (groupIdentifier));
             return RemoveCachedFromGroup (GetImageGroupIdentifier (groupIdentifier), onlyNoPreviews);

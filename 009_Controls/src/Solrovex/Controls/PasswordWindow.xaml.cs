@@ -46,8 +46,8 @@ namespace Solrovex.Controls
             {
                 // Runs before the field changes, so a name that fails validation never reaches the
                 // bound text box.
-                ValidationUtils.Text(value, App.StorehouseFileMinimumNameLength,
-                    App.StorehouseFileMaximumNameLength, App.StorehouseFileNameValidations, "StorehouseFileName", null, null, true);
+                ValidationUtils.Text(value, ControlsConsts.StorehouseFileMinimumNameLength,
+                    ControlsConsts.StorehouseFileMaximumNameLength, ControlsConsts.StorehouseFileNameValidations, "StorehouseFileName", null, null, true);
                 _StorehouseFileName = value;
                 OnPropertyChanged("StorehouseFileName");
                 // The visibility is derived from the name and has no setter of its own, so it has
@@ -376,8 +376,8 @@ namespace Solrovex.Controls
             base.ValidateUi(errorPresenter);
 
             // The file name is only rechecked when one is shown.
-            if (StorehouseFileNameTextBox.Text.HasContent()) ValidationUtils.Text(StorehouseFileNameTextBox.Text, App.StorehouseFileMinimumNameLength,
-                App.StorehouseFileMaximumNameLength, App.StorehouseFileNameValidations, "Storehouse", null, null, true);
+            if (StorehouseFileNameTextBox.Text.HasContent()) ValidationUtils.Text(StorehouseFileNameTextBox.Text, ControlsConsts.StorehouseFileMinimumNameLength,
+                ControlsConsts.StorehouseFileMaximumNameLength, ControlsConsts.StorehouseFileNameValidations, "Storehouse", null, null, true);
 
             if (CurrentPasswordVisibility == Visibility.Visible)
             {
