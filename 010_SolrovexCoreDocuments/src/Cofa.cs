@@ -9,7 +9,7 @@ namespace Solrovex.CoreDocuments
     /// <summary>A frame carrying the body size at its beginning.
     /// The same framer is used to wrap outgoing messages and unwrap incoming messages.</summary>
     public class Cofa
-      : ICommunicationFrameAlg
+      : ICommunicationFrameAlg, IDocument
     {
         #region Construction
 

@@ -5,7 +5,7 @@ namespace Solrovex.CoreDocuments
 {
     /// <summary>Compression algorithm.</summary>
     public abstract class CompressionAlg
-      : IImmutableAlgorithm
+      : IImmutableAlgorithm, IDocument
     {
         #region Methods
 

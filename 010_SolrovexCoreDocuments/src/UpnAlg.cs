@@ -11,7 +11,7 @@ namespace Solrovex.CoreDocuments
     /// UpnAlg specifies the algorithms used to parse a Veilid route and about how it generates data from a Veilid route.
     /// An algorithm should provide its own static class GetParsingAlgorithm for parsing Upns.
     /// </summary>
-    public abstract class UpnAlg : IParsingAlgorithm, IImmutableAlgorithm
+    public abstract class UpnAlg : IParsingAlgorithm, IImmutableAlgorithm, IDocument
     {
         private TextEncoding _TextEncoding;
         private HashAlg _HashAlg;

@@ -9,7 +9,7 @@ namespace Solrovex.CoreDocuments
 	/// <summary>
 	/// Base for password key derivation: a text encoding, a MAC algorithm and an optional strength.
 	/// </summary>
-	public abstract class PasswordBlenderAlg: IImmutableAlgorithm
+	public abstract class PasswordBlenderAlg: IImmutableAlgorithm, IDocument
 	{
 		public const int StrengthMin = 10;
 		public const int StrengthMax = 20;
