@@ -48,6 +48,6 @@ public enum ActionProcessingStates
     Certified = Sent,
     RequestCompleteNoRepliesSent = Sent,
     ReplyCompleteAndSent = Sent,
-    Processed = Received,
-    Completed = RecipientImported
+    Processed = RecipientImported,
+    Completed = Received
 }

@@ -504,7 +504,7 @@ public static class AttachedFilesUtils
         return false;
     }
 
-    public static bool HasMediaFiles(AttachedFileNames attachedFileNames)
+    public static bool HasMediaFiles(this AttachedFileNames attachedFileNames)
     {
         ValidationUtils.ObjectHasContent(attachedFileNames, "attachedFileNames");
 
@@ -519,7 +519,7 @@ public static class AttachedFilesUtils
         return false;
     }
 
-    public static bool HasImageFile(AttachedFileNames attachedFileNames)
+    public static bool HasImageFile(this AttachedFileNames attachedFileNames)
     {
         ValidationUtils.ObjectHasContent(attachedFileNames, "attachedFileNames");
 

@@ -66,7 +66,7 @@ namespace Solrovex.ApplicationBackend
 			{
 			// Static, so callers can get it without an instance. Its PKCS7 padding does not follow
 			// GetSymmPadding.
-			return new Mash(new Utf8(), new Sha512(), new Rijndael256(SymmPaddings.PKCS7));
+			return new Mash(new Utf8(), new Sha512(), new Rijndael256(SymmPaddings.None));
 			}
 
 		/// <summary>
@@ -364,7 +364,7 @@ namespace Solrovex.ApplicationBackend
 		/// </summary>
 		public ActionProcessorConfiguration GetActionProcessorConfiguration ()
 			{
-			return new(saveAndRetryFailedDownloadPeerResources: true, savedReceivedPeerResources: true, GetDefaultRootSaveFolderName(), GetActionClientConfiguration(), GetActionServiceConfiguration());
+			return new(useUpnResolvers: true, forwardPorts: true, GetDefaultRootSaveFolderName(), GetActionClientConfiguration(), GetActionServiceConfiguration());
 			}
 
 		/// <summary>

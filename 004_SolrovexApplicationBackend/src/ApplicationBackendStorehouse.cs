@@ -622,7 +622,7 @@ namespace Solrovex.ApplicationBackend
          AsymmEncryptedEnvelope asymmEncryptedEnvelope = SerializationUtils.LoadFromBuffer(documentBuffer, typeof(AsymmEncryptedEnvelope), out dummySerializer) as AsymmEncryptedEnvelope; 
          if (asymmEncryptedEnvelope == null)
          {
-            throw new ValidationException("Failed to load the encrypted document.", TextUtils.HasContent(originalFileName) ? new ExceptionDetail("File name", originalFileName) : null);
+            throw new ValidationException("Failed to load the encrypted document.", null, null, TextUtils.HasContent(originalFileName) ? new ExceptionDetail("File name", originalFileName) : null);
          }
 
          Locators encryptingUpnFingerprints = asymmEncryptedEnvelope.CollectEncryptingUpnFingerprints();
@@ -652,7 +652,7 @@ namespace Solrovex.ApplicationBackend
             try
             {
                asymmDecryptionPassword = new AsymmDecryptionPassword(privateIdentityPair.Value);
-               EncryptedEnvelope.LoadFromEnvelope(asymmEncryptedEnvelope, asymmDecryptionPassword, documentType, ref deserializer);
+               EncryptedEnvelope.LoadFromEnvelope(asymmEncryptedEnvelope, asymmDecryptionPassword, documentType, out deserializer);
                IDocument document = asymmEncryptedEnvelope.EncryptableDocument;
                // A successful decryption still counts only when the document has the requested
                // type.
@@ -673,7 +673,7 @@ namespace Solrovex.ApplicationBackend
 
          // The sender can't decrypt the document because it is encrypted only to the recipients'
          // identities.
-         throw new ValidationException("Failed to decrypt the document. It's possible that you are not the intended recipient. If you have created the encrypted document, you can't decrypt it.", TextUtils.HasContent(originalFileName) ? new ExceptionDetail("File name", originalFileName) : null);
+         throw new ValidationException("Failed to decrypt the document. It's possible that you are not the intended recipient. If you have created the encrypted document, you can't decrypt it.", null, null, TextUtils.HasContent(originalFileName) ? new ExceptionDetail("File name", originalFileName) : null);
       }
 
       public static IDocument LoadAsymmEncryptedDocument(IStorehouseTransaction transaction, string fileName, bool includeSheafs, ILocallyNamedPrivateProcessingIdentitySheaf decryptorSheaf, Type documentType)
@@ -704,7 +704,7 @@ namespace Solrovex.ApplicationBackend
          }
          else
          {
-             return LoadAsymmEncryptedDocument(null, fileName, includeSheafs, decryptorSheaf, documentType);
+             return LoadAsymmEncryptedDocument((IStorehouseTransaction)null, fileName, includeSheafs, decryptorSheaf, documentType);
          }
       }
 
@@ -1866,6 +1866,30 @@ namespace Solrovex.ApplicationBackend
          }
       }
 
+      /// <summary>
+      /// The letter's own progress is the sender's client progress or the recipient's service
+      /// progress of the request that carried it; its attached files' progress is that of the
+      /// request that downloads them.
+      /// </summary>
+      private static void LoadLetterSpeckleProgressAndSetInformation(LetterSpeckle letterSpeckle, IStorehouseTransaction transaction)
+      {
+         ValidationUtils.ObjectHasContent(letterSpeckle, nameof(letterSpeckle));
+         ValidationUtils.ObjectHasContent(transaction, nameof(transaction));
+
+         SpeckleFilter letterFilter = new SpeckleFilter(ActionProgress.ReferredSheafLocatorFilterIdentifier, letterSpeckle.StorehouseKey);
+         IDeserializer dummySerializer;
+         ActionProgress progress = transaction.CollectFirstSheaf(PortableTypes.FindAllDerived(typeof(ActionProgress)), new SpeckleFilters(letterFilter,
+            new SpeckleFilter(ActionProgress.ReferredActionRequestTypeNameFilterIdentifier, typeof(SendLetterActionRequest).FullName)), "ActionProgresses", SheafLocks.None, out dummySerializer) as ActionProgress;
+         if (progress != null)
+         {
+            letterSpeckle.LastProcessingAttempt = progress.LastProcessingAttempt;
+         }
+         ActionProgress filesProgress = transaction.CollectFirstSheaf(PortableTypes.FindAllDerived(typeof(ActionProgress)), new SpeckleFilters(letterFilter,
+            new SpeckleFilter(ActionProgress.ReferredActionRequestTypeNameFilterIdentifier, typeof(DownloadFilesActionRequest).FullName)), "ActionProgresses", SheafLocks.None, out dummySerializer) as ActionProgress;
+         letterSpeckle.LastProcessingAttemptOfAttachedFiles = filesProgress?.LastProcessingAttempt;
+         letterSpeckle.TimeConsumingLoadingIsComplete = true;
+      }
+
       public static void CollectLetterSpeckles(IStorehouseProvider storehouseProvider, string flag, bool loadTimeConsumingInformation, CollectPaging paging, bool batchProcessAll, EmoticonManager emoticonManager,
          Action<IStorehouseTransaction> beforeBatchAction, Action< IStorehouseTransaction> afterBatchAction, Action<IStorehouseTransaction, LetterSpeckle> afterLetterAction)
       {
@@ -2388,7 +2412,7 @@ namespace Solrovex.ApplicationBackend
          IStorehouseTransaction transaction = storehouseProvider.CreateTransaction();
          try
          {
-            IHashSerializer hashSerializer = serializer.GetHashSerializer();
+            IHashSerializer hashSerializer = serializer.GetHashSerializer(false);
 
             letterLocator = CryptoUtils.GetLocator(0);
             Letter letter = new Letter(letterLocator, macAlg, asymmSigningPaddingAlg, hashSerializer, localUpnFingerprint, message, emoticonSymbol, isTransient, remoteUpnFingerprint, new AttachedFiles(attachedFileNames), hasMedia, hasImage);
