@@ -91,8 +91,8 @@ namespace Solrovex.ActionClient
 			{
 				// The vault is found by the initiator's fingerprint, so the request is signed by
 				// the identity that started it.
-				var sh = new SpeckleFilter (Sheaf.NameOf (x => x.ProcessingIdentityUpnFingerprint), actionRequest.InitiatorUpnFingerprint);
-				var clientVault = transaction.CollectFirstSheaf (new PortableTypes (typeof (Vault)), new SpeckleFilters (sh), nameof (Account.ProcessingIdentityContainers),
+				var sh = new SpeckleFilter (Sheaf.ProcessingIdentityUpnFingerprintFilterIdentifier, actionRequest.InitiatorUpnFingerprint);
+				var clientVault = transaction.CollectFirstSheaf (new PortableTypes (typeof (Vault)), new SpeckleFilters (sh), StorehouseRealms.ProcessingIdentityContainers,
 					SheafLocks.None, out var crateDeserializer) as Vault;
 				ValidationUtils.ObjectHasContent (clientVault, nameof (clientVault));
 				actionRequest.Sign (clientVault.ProcessingIdentity);

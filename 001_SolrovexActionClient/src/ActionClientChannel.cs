@@ -136,7 +136,7 @@ namespace Solrovex.ActionClient
 				// CrossServiceException before the response is used, so a remote peer can only
 				// name exception types of that family.
 				if (TextUtils.HasContent(errorTypeName))
-					PortableTypes.GetGlobal(errorTypeName, typeof(CrossServiceException));
+					PortableTypes.GetGlobal(errorTypeName, typeof(CrossServiceException), true);
 			}
 			IIdentityPublisher identityPublisher;
 			var actionResponseWithInitiator = actionResponse as ActionResponseWithInitiator;
@@ -188,7 +188,7 @@ namespace Solrovex.ActionClient
 			var transaction = this.ChannelContext.StorehouseProvider.CreateTransaction();
 			var deserializer = default(IDeserializer);
 			try {
-				actionProgress = transaction.LoadSheaf(actionProgressLocator, DataCollectionNames.ActionProgresses,
+				actionProgress = transaction.LoadSheaf(actionProgressLocator, StorehouseRealms.ActionProgresses,
 					typeof(ActionClientProgress), SheafLocks.Write, out deserializer) as ActionClientProgress;
 				if (actionProgress != null) {
 					// Only progresses that are still pending or retrying move to retry or error. A
@@ -767,7 +767,7 @@ namespace Solrovex.ActionClient
 					ex.PreserveStackTrace());
 			}
 			finally {
-				socket.CloseSocket();
+				NetworkingUtils.CloseSocket(socket);
 			}
 		}
 
@@ -919,7 +919,7 @@ namespace Solrovex.ActionClient
 					var actionRequestLocatorFilter = new SpeckleFilter("ActionClientProgress.ReferredActionRequestLocator#9", this.RequestLocator);
 					var deserializer = default(IDeserializer);
 					progress = transaction.CollectFirstSheaf(PortableTypes.FindAllDerived(typeof(ActionClientProgress), false), 
-						new SpeckleFilters(actionRequestLocatorFilter), DataCollectionNames.ActionProgresses, SheafLocks.Read, 
+						new SpeckleFilters(actionRequestLocatorFilter), StorehouseRealms.ActionProgresses, SheafLocks.Read, 
 						out deserializer) as ActionClientProgress;
 					ValidationUtils.ObjectHasContent(progress, "progress");
 					// It is unsafe to allow the action request progress to process its expiry date, because that date could be re-iterated in the past again.
@@ -940,14 +940,14 @@ namespace Solrovex.ActionClient
 						return;
 					}
 					// Select the action request with the specified locator.
-					request = transaction.LoadSheaf(this.RequestLocator, DataCollectionNames.ActionRequestsToSend, typeof(ActionRequest), SheafLocks.Read, 
+					request = transaction.LoadSheaf(this.RequestLocator, StorehouseRealms.ActionRequestsToSend, typeof(ActionRequest), SheafLocks.Read, 
 						out deserializer) as ActionRequest;
 					ValidationUtils.ObjectHasContent(request, "actionRequest");
 					if (request is ActionRequestWithInitiator) {
 						// Select the tally associated to the action reciepient.
 						var referredUpnFingerprintFilter = new SpeckleFilter("Sheaf.ProcessingIdentityUpnFingerprint#3", request.RecipientUpnFingerprint);
 						tally = transaction.CollectFirstSheaf(PortableTypes.FindAllDerived(typeof(Tally), false), 
-							new SpeckleFilters(referredUpnFingerprintFilter), DataCollectionNames.ProcessingIdentityContainers, 
+							new SpeckleFilters(referredUpnFingerprintFilter), StorehouseRealms.ProcessingIdentityContainers, 
 							SheafLocks.Read, out deserializer) as Tally;
 						ValidationUtils.ObjectHasContent(tally, "tally");
 					}

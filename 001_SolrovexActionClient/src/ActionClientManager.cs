@@ -315,7 +315,7 @@ namespace Solrovex.ActionClient
 							return false;
 						}
 
-						KernelObservableList<Locator> requestLocators = null;
+						Locators requestLocators = null;
 
 						IStorehouseTransaction storehouseTransaction = ChannelContext.StorehouseProvider.CreateTransaction();
 						try
@@ -334,7 +334,7 @@ namespace Solrovex.ActionClient
 							if (count > 0)
 							{
 								CollectPaging paging = new CollectPaging(false, AddFromStorehousePagingOffset, addMax);
-								requestLocators = storehouseTransaction.CollectKeys(actionRequestTypes, null, "ActionRequestsToSend", paging) as KernelObservableList<Locator>;
+								requestLocators = storehouseTransaction.CollectKeys(actionRequestTypes, null, "ActionRequestsToSend", paging, null, null) as Locators;
 								// An empty page also sends the offset back to 0, so the next pass
 								// scans from the start.
 								if (requestLocators.Count <= 0)

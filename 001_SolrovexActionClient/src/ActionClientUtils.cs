@@ -29,9 +29,9 @@ namespace Solrovex.ActionClient
 				// the progress is preserved if the progress is permanent, or the state is still unknown, or the requests need more processing attempts
 				// we also preserve the progress if an error happened (in such a case, the processing state has been reverted to Unknown, in order to retry sending the request later)
 				if (progress.ProgressIsPermanent || (progress.ProcessingState == ActionProcessingStates.Unknown) || (progress.ProcessingState == ActionProcessingStates.MustRetry))
-					transaction.UpdateSheaf (progress, nameof (Account.ActionProgresses));
+					transaction.UpdateSheaf (progress, StorehouseRealms.ActionProgresses);
 				else
-					transaction.DeleteSheaf (progress.InstanceLocator, nameof (Account.ActionProgresses));
+					transaction.DeleteSheaf (progress.InstanceLocator, StorehouseRealms.ActionProgresses);
 
 				// verbose log a success without a processing state because the method can have succeeded because the response was received (but not processed yet)
 				var recordMode = (errorResponse == null) && (progress.ProcessingState != ActionProcessingStates.Failed) ? LogRecordModes.Verbose : LogRecordModes.None;
@@ -46,7 +46,7 @@ namespace Solrovex.ActionClient
 				if ((progress.ProcessingState != ActionProcessingStates.Unknown) && (progress.ProcessingState != ActionProcessingStates.MustRetry))
 				{
 					// if no more processing retries are allowed, delete the entire request to free space
-					transaction.DeleteSheaf (progress.ReferredActionRequestLocator, nameof (Account.ActionRequestsToSend));
+					transaction.DeleteSheaf (progress.ReferredActionRequestLocator, StorehouseRealms.ActionRequestsToSend);
 					LogManager.DebugAdd (string.Format (
 							"The action request with the type \"{0}\" and the locator \"{1}\", which was sent to the service with the UPN \"{2}\", has been deleted because no more processing attempts may be made. The processing state is \"{3}\".",
 							progress.ReferredActionRequestTypeName, progress.ReferredActionRequestLocator, remoteUpn,

@@ -9,6 +9,16 @@ namespace Solrovex.ActionProcessor
 
 		OneNotRegisteredOrListening,
 
-		Unknown
+		Unknown,
+
+		// The names callers use for the states above: everything started, still starting (some
+		// registration or listener is not up), and not readable now (the manager is busy), which
+		// leaves the shown state unchanged.
+		Working = AllRegisteredAndListening,
+		AllRegistered = AllRegisteredAndListening,
+		Starting = OneNotRegisteredOrListening,
+		NotAllRegistered = OneNotRegisteredOrListening,
+		Busy = Unknown,
+		RegisteredAndListening = Unknown
 	}
 }

@@ -184,8 +184,9 @@ namespace Solrovex.ActionService
         // An IPv6 socket with IPv6Only off accepts IPv4 clients too, as IPv4-mapped addresses.
         serviceSocket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
 
-        // dual stack for IPv4 + IPv6
-        serviceSocket.SetIPProtectionLevel(IPProtectionLevel.Unrestricted);
+        // dual stack for IPv4 + IPv6 (platforms without the protection level option, like Mono, reject it and listen without it)
+        try { serviceSocket.SetIPProtectionLevel(IPProtectionLevel.Unrestricted); }
+        catch(SocketException exception) when(exception.SocketErrorCode == SocketError.ProtocolOption) { }
         // this is the equivalent of IPv6Only == False
         serviceSocket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
 

@@ -279,7 +279,7 @@ namespace Solrovex.ActionService
             {
                 throw new TransportedSheafExistsException(
                     "The transported sheaf already exists because the action request was already processed, but an action response wasn't saved and one can't be created dynamically from the action progress.",
-                    containedExceptionDetails: new[]
+                    details: new[]
                     {
                         new ExceptionDetail("Action request locator", actionRequest.InstanceLocator),
                         new ExceptionDetail("Transported sheaf locator", actionRequest.TransportedSheaf.InstanceLocator)

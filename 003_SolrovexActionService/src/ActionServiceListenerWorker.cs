@@ -499,13 +499,13 @@ public class ActionServiceListenerWorker
 
 
     default:
-      string messageS = string.Format(
+      string messageS2 = string.Format(
         "An action service may process only encrypted envelopes of the types \"{0}\" or \"{1}\", not \"{2}\".",
         typeof(AsymmEncryptedEnvelope).FullName,
         typeof(UpnEncryptedEnvelope).FullName,
         actionRequestEnvelope.GetType().FullName);
 
-      throw new ValidationException(messageS);
+      throw new ValidationException(messageS2);
     }
 
   // Decrypt the request envelope using the decryption password.

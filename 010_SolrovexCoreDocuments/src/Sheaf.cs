@@ -98,9 +98,10 @@ namespace Solrovex.CoreDocuments
 
 
         /// <summary>
-        /// Update time and visibility are always part of the hash serialization.
+        /// Update time, which the storehouse sets on every add and update, stays out of the hash
+        /// serialization, so a stored signed document keeps its signature; visibility is part of it.
         /// </summary>
-        [Serialize(HashSerialization=HashSerializations.Always)]
+        [Serialize(HashSerialization=HashSerializations.Never)]
         [SpeckleFilter(Sheaf.UpdateTimeFilterIdentifier)]
         public DateTime UpdateTime
         {

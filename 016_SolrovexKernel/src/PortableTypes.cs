@@ -431,10 +431,12 @@ namespace Solrovex.Kernel
         {
             foreach (var type in this)
             {
-                // Returns true if some member of the list is an ancestor of every member, itself
-                // included. An empty list returns false.
-                if (IsAncestor((Type)type, this))
-                    return true;
+                // Returns true if some member of the list, or a class it derives from (such as the
+                // abstract ancestor that FindAllDerived leaves out), is an ancestor of every member,
+                // itself included. Object doesn't count. An empty list returns false.
+                for (var ancestor = (Type)type; ancestor != null && ancestor != typeof(object); ancestor = ancestor.BaseType)
+                    if (IsAncestor(ancestor, this))
+                        return true;
             } // for each type
 
             return false;

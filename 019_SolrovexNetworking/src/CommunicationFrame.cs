@@ -248,10 +248,14 @@ namespace Solrovex.Networking
 
             // Create the socket.
             var socket = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            // These options let one socket type reach both IPv4 and IPv6 peers. Turning off
-            // IPv6Only applies only to IPv6 sockets, since the option is set at the IPv6 level.
-            socket.SetIPProtectionLevel(IPProtectionLevel.Unrestricted);
-            socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
+            // These options let one socket type reach both IPv4 and IPv6 peers. Platforms without
+            // the protection level option (Mono) reject it, and the socket works without it.
+            // Turning off IPv6Only applies only to IPv6 sockets, since the option is set at the
+            // IPv6 level.
+            try { socket.SetIPProtectionLevel(IPProtectionLevel.Unrestricted); }
+            catch (SocketException exception) when (exception.SocketErrorCode == SocketError.ProtocolOption) { }
+            if (ipAddress.AddressFamily == AddressFamily.InterNetworkV6)
+                socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
             socket.Connect(endpoint);
 
             // Return the socket.

@@ -10,7 +10,7 @@ namespace Solrovex.PeerDocuments
     /// Message sent from an unknown peer to a known one, through firewall and such network address transformation agents,
     /// in order to be identified back as known, via the use of the sent Upn.
     /// </summary>
-    public class Tally: Sheaf, IRemoteUpnFingerprintContainer, ILocallyNamedPublicProcessingIdentitySheaf, IAlternativePeerAddressContainer
+    public class Tally: Sheaf, IRemoteUpnFingerprintContainer, ILocallyNamedPublicProcessingIdentitySheaf, IAlternativePeerAddressContainer, INamedEntity
     {
         #region Private/protected fields...
 

@@ -14,7 +14,7 @@ namespace Solrovex.PeerDocuments
     /// Private store of a peer: a random root secret, the private identity and the appendix
     /// describing the peer.
     /// </summary>
-    public class Vault: Sheaf, ILocallyNamedPrivateProcessingIdentitySheaf, ILocalUpnFingerprintContainer
+    public class Vault: Sheaf, ILocallyNamedPrivateProcessingIdentitySheaf, ILocalUpnFingerprintContainer, INamedEntity
     {
         #region Private/protected fields...
         byte[] _RootSecret;

@@ -102,7 +102,7 @@ namespace Solrovex.Pnrp
                     var loggedFields = new LogRecordFields();
                     // The same classifier appearing twice in the list is registered twice and
                     // takes two slots of the count.
-                    loggedFields.Add(new LogRecordField("UPN classifier", classifier));
+                    loggedFields.Add(new LogRecordField("UPN classifier", classifier, false, LogRecordFieldPriorities.Middle));
 
 
                     // Log

@@ -1,6 +1,7 @@
 using System;
 using System.Net.PeerToPeer;
 using System.Diagnostics;
+using Solrovex.Kernel;
 
 namespace Solrovex.Pnrp
 {

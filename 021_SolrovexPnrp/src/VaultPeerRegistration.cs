@@ -76,7 +76,7 @@ namespace Solrovex.Pnrp
                 {
                     // The logged fields
                     var loggedFields = new LogRecordFields();
-                    loggedFields.Add(new LogRecordField("UPN", upn));
+                    loggedFields.Add(new LogRecordField("UPN", upn, false, LogRecordFieldPriorities.Middle));
 
 
                     // Log

@@ -23,8 +23,8 @@ namespace Solrovex.Tests
     /// </summary>
     public class DocumentTests
     {
-        private static readonly Lazy<Vault> Alice = new Lazy<Vault>(() => NewVault("Alice"));
-        private static readonly Lazy<Vault> Bob = new Lazy<Vault>(() => NewVault("Bob"));
+        internal static readonly Lazy<Vault> Alice = new Lazy<Vault>(() => NewVault("Alice"));
+        internal static readonly Lazy<Vault> Bob = new Lazy<Vault>(() => NewVault("Bob"));
 
         static DocumentTests()
         {

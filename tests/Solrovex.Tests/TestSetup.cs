@@ -29,8 +29,16 @@ namespace Solrovex.Tests
                 foreach (var file in Directory.GetFiles(Path.GetDirectoryName(typeof(TestSetup).Assembly.Location), "Solrovex.*.dll"))
                 {
                     var assembly = System.Reflection.Assembly.LoadFrom(file);
-                    PortableTypes.RegisterGlobal(assembly);
-                    RegistrableAlgorithms.RegisterGlobal(assembly);
+                    try
+                    {
+                        PortableTypes.RegisterGlobal(assembly);
+                        RegistrableAlgorithms.RegisterGlobal(assembly);
+                    }
+                    catch (System.Reflection.ReflectionTypeLoadException)
+                    {
+                        // Solrovex.Controls and Solrovex.ApplicationBackend hold WPF types, which Mono can't load;
+                        // the jobs tested here store none of their types.
+                    }
                 }
             }
         }
