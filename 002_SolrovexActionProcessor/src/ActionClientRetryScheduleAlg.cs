@@ -1,12 +1,13 @@
 using System;
 using Solrovex.Crypto;
+using Solrovex.Kernel.Serialization;
 
 namespace Solrovex.ActionProcessor {
     /// <summary>
     /// Represents an algorithm that implements <see cref="IActionClientRetryScheduleAlg"/> that is suitable for 
     /// clients/senders.
     /// </summary>
-    public class ActionClientRetryScheduleAlg : IActionClientRetryScheduleAlg {
+    public class ActionClientRetryScheduleAlg : IActionClientRetryScheduleAlg, IDocument {
         /// <summary>
         /// The minimum allowable value of the timespan. Units in seconds.
         /// </summary>

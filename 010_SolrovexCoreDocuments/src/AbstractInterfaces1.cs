@@ -141,8 +141,8 @@ namespace Solrovex.CoreDocuments
 
         // The names callers use: reads take the shared lock, reads meant for a later write the
         // update lock, and writes the exclusive lock.
-        SharedLock = Shared, None = Shared, Read = Shared, Share = Shared, TakeNoLocks = Shared, Unchanged = Shared,
-        UpdateLock = Update, TakeReadWriteLocks = Update, PreventRemoval = Update, SelfRead = Update,
+        SharedLock = Shared, None = Shared, Read = Shared, Share = Shared, TakeNoLocks = Shared,
+        UpdateLock = Update, TakeReadWriteLocks = Update, PreventRemoval = Update, SelfRead = Update, Unchanged = Update,
         ExclusiveLock = Exclusive, Write = Exclusive, SelfWrite = Exclusive, X = Exclusive
     }
 }

@@ -10,7 +10,6 @@ using Solrovex.Crypto.Asymmetric;
 using Solrovex.Crypto.Mac;
 using Solrovex.CoreDocuments;
 using Solrovex.Kernel;
-using Solrovex.Kernel.Collections;
 using Solrovex.Kernel.Serialization;
 using Solrovex.PeerDocuments;
 using Solrovex.Serialization;
@@ -159,7 +158,7 @@ namespace Solrovex.ImBackend
                 // the queue call as null.
                 Vault localVault = transaction.CollectFirstSheaf(PortableTypes.FindAllDerived(
                     typeof(Vault), false), new SpeckleFilters(vaultSpeckleFilter),
-                    nameof(SheafStorehouseKeyGroup.ProcessingIdentityContainers), SheafLocks.None,
+                    nameof(StorehouseRealms.ProcessingIdentityContainers), SheafLocks.None,
                     out IDeserializer deserializer) as Vault;
                 // The server action is written inside the same transaction, so the queued action
                 // and its storehouse records are committed or rolled back together.

@@ -5,7 +5,7 @@ using Solrovex.Controls;
 
 namespace Solrovex.ImBackend
 {
-    public class AppViewWindowsManager : IAppViewWindowsManager
+    public class AppViewWindowsManager : IAppViewWindowsManager, ICommandLinesOutputManager
     {
         #region Instance Fields
 
@@ -34,7 +34,7 @@ namespace Solrovex.ImBackend
         {
             // The first overload opens the output window with no entry filled in; the second
             // passes one command line and its output.
-            CommandLinesOutputWindow.Show(this.ApplicationModel);
+            CommandLinesOutputWindow.Show(this.ApplicationModel, null);
         }
 
         public void ShowCommandLinesOutput(DateTime creationTime, string commandLine, string commandLineOutput)

@@ -64,7 +64,7 @@ public partial class DeleteTransientLettersWindow : BackgroundOperationWindow
         {
             StorehouseModel smodel = StorehouseModel!;
 
-            ApplicationBackendStorehouse.DeleteTransientLetters(smodel.StorehouseProvider, LongOperationProgress, smodel.ActionServiceManager, smodel.ActionClientManager, ref deletedCount);
+            ApplicationBackendStorehouse.DeleteTransientLetters(smodel.StorehouseProvider, LongOperationProgress, smodel.ActionServiceManager, smodel.ActionClientManager, out deletedCount);
 
             // Compaction runs only when something was deleted. An abort during deletion skips it
             // but still returns the count deleted so far.

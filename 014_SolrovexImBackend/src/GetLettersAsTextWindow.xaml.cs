@@ -84,11 +84,11 @@ public partial class GetLettersAsTextWindow : BackgroundOperationWindow
         string? lettersAsText = null;
         int processedCount = 0;
 
-        // An abort still returns whatever text and count the backend wrote through the ref
+        // An abort still returns whatever text and count the backend wrote through the out
         // parameters before stopping.
         try
         {
-            ApplicationBackendStorehouse.GetLettersAsText(StorehouseModel!.StorehouseProvider, Flag, Accounts, LongOperationProgress, ref lettersAsText, ref processedCount);
+            ApplicationBackendStorehouse.GetLettersAsText(StorehouseModel!.StorehouseProvider, Flag, Accounts, LongOperationProgress, out lettersAsText, out processedCount);
         }
         catch (AbortLongOperationException)
         {
@@ -99,7 +99,7 @@ public partial class GetLettersAsTextWindow : BackgroundOperationWindow
     }
 
     /// <summary>
-    /// Carries both ref outputs from the worker thread back to the UI thread as a single Result
+    /// Carries both out outputs from the worker thread back to the UI thread as a single Result
     /// object.
     /// </summary>
     private class BackgroundWorkerResult

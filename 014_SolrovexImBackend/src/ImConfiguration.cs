@@ -73,6 +73,10 @@ namespace Solrovex.ImBackend
 			// version. Windows 8 and later use the Ring files, older systems the Ringout/Notify
 			// files.
 			var specFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+			// Away from Windows there is no Windows folder and no system sound to name, so both
+			// file names stay unset.
+			if (TextUtils.NoContent(specFolder))
+				return;
 			
 			if (SystemUtils.IsOsAtLeastWindows8())
 			{
@@ -487,7 +491,7 @@ namespace Solrovex.ImBackend
 		
 		bool _AllowAudioNotification = AllowAudioNotificationDef;
 		/// <summary>
-		/// These stay null until the constructor runs, which sets both of them.
+		/// These stay null until the constructor runs, which sets both of them on Windows.
 		/// </summary>
 		string _BellAudioNotificationFileName;
 		string _HornAudioNotificationFileName;

@@ -60,11 +60,11 @@ public partial class ImportLettersWindow : BackgroundOperationWindow
     {
         int importedCount = 0;
 
-        // On abort, the count the import had already written through the ref parameter is still
+        // On abort, the count the import had already written through the out parameter is still
         // returned. A cancel therefore reports the letters imported so far.
         try
         {
-            ApplicationBackendStorehouse.ImportLetters(StorehouseModel!.StorehouseProvider, FileNames, LongOperationProgress, ApplicationModel!.AlgorithmPool, ref importedCount);
+            ApplicationBackendStorehouse.ImportLetters(StorehouseModel!.StorehouseProvider, FileNames, LongOperationProgress, ApplicationModel!.AlgorithmPool, out importedCount);
         }
         catch (AbortLongOperationException)
         {

@@ -23,7 +23,7 @@ namespace Solrovex.ImBackend
 
 		private bool LettersLoadedFirstTime = false;
 
-		private string _FlagFilter = Solrovex.PeerDocuments.PostFlags.Inbox.ToString();
+		private string _FlagFilter = Solrovex.PeerDocuments.PostFlags.Main.ToString();
 		private Strings _PredefinedPostFlags;
 		private Strings _PostFlags;
 
@@ -183,7 +183,7 @@ namespace Solrovex.ImBackend
 				if (!HasLetters)
 					return false;
 				// Inbox letters can't be bulk deleted; see DeleteLetters.
-				return !Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Inbox.ToString());
+				return !Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Main.ToString());
 			}
 		}
 
@@ -340,7 +340,7 @@ namespace Solrovex.ImBackend
 		{
 			if (ShownPageIndex > 0)
 				return false;
-			return Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Inbox.ToString());
+			return Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Main.ToString());
 		}
 
 		private void UpdateUiWithSentReceivedOrImportedLetter(LetterSpeckle letterSpeckle)
@@ -495,7 +495,7 @@ namespace Solrovex.ImBackend
 			// seen.
 			if ((DateTime.UtcNow - LastReceivedLetterTime).TotalSeconds < timePassedFromLastReceivedLetterTime)
 				return false;
-			if ((ShownPageIndex > 0) || (Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Inbox.ToString()) == false))
+			if ((ShownPageIndex > 0) || (Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Main.ToString()) == false))
 				return false;
 			// Setting MinValue makes HasReceivedLetter false and skips the notification in the
 			// setter.
@@ -531,7 +531,7 @@ namespace Solrovex.ImBackend
 			if (LettersLoadedFirstTime)
 				return;
 			// Setting the filter is what triggers the first load. Later calls do nothing.
-			FlagFilter = Solrovex.PeerDocuments.PostFlags.Inbox.ToString();
+			FlagFilter = Solrovex.PeerDocuments.PostFlags.Main.ToString();
 			LettersLoadedFirstTime = true;
 		}
 
@@ -849,7 +849,7 @@ namespace Solrovex.ImBackend
 			// seen and the Inbox is filtered, that unseen letter would be moved too, so the update
 			// is refused.
 			if ((LastReceivedLetterTime > DateTime.MinValue) && (listOutOfSightTime <= LastReceivedLetterTime)) {
-				if (Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Inbox.ToString()))
+				if (Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Main.ToString()))
 					throw new UserInteractionException("A new letter which you may have not seen has been received. The flags can't be updated because the flag of the new letter would also be updated.");
 			}
 			var updatedCount = 0;
@@ -868,7 +868,7 @@ namespace Solrovex.ImBackend
 			// The same condition is checked again after the update, because letters can arrive
 			// while the progress dialog runs. The user is told where such a letter may have gone.
 			if ((LastReceivedLetterTime > DateTime.MinValue) && (listOutOfSightTime <= LastReceivedLetterTime)) {
-				if (Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Inbox.ToString())) {
+				if (Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Main.ToString())) {
 					var message = string.Format("A new letter which you may have not seen has been received. Its flag may have been updated, so make sure to change the flag filter to \"{0}\" in order to check if any new letter was moved there.", newFlag);
 					MessageWindow.ShowDialog(message, MessageWindowModes.Warning);
 				}
@@ -951,7 +951,7 @@ namespace Solrovex.ImBackend
 			finally {
 				// Imported letters can only show up under the Inbox filter, so the list is
 				// refreshed only there. The tooltip is shown even when nothing was imported.
-				if (Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Inbox.ToString()) && (importedCount > 0))
+				if (Post.EqualFlags(FlagFilter, Solrovex.PeerDocuments.PostFlags.Main.ToString()) && (importedCount > 0))
 					CollectLettersWithCurrentFlag(true);
 				TooltipWindow.ShowTooltip(string.Format("{0} letters have been imported. If you don't see them, they may have been previously received / imported.", importedCount));
 			}

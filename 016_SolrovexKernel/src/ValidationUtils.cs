@@ -78,11 +78,12 @@ namespace              Solrovex.Kernel
 
         /// <summary>
         /// Whether the character belongs to one of the character class flags, which are allowed beside the kind's own characters.
+        /// Punctuation takes in the symbols too (= + &lt; &gt; | ...), which short commands and emoticons use.
         /// </summary>
         private static bool IsInTextClasses(char c, TextValidations rules)
         {
             return (rules & TextValidations.Digits) != 0 && Char.IsDigit(c)
-                || (rules & TextValidations.Punctuation) != 0 && Char.IsPunctuation(c)
+                || (rules & TextValidations.Punctuation) != 0 && (Char.IsPunctuation(c) || Char.IsSymbol(c))
                 || (rules & TextValidations.Space) != 0 && c == ' '
                 || (rules & TextValidations.Underscore) != 0 && c == '_'
                 || (rules & TextValidations.BracesAndParenthesis) != 0 && "(){}[]".IndexOf(c) >= 0;

@@ -15,6 +15,14 @@ namespace Solrovex.StarkDocuments
 
         PersistentDesktopNotification,
         
-        Wallpaper
+        Wallpaper,
+
+        // The names the Im backend uses for the commands above: a bell or a horn is played, a
+        // persistent notification plays nothing, and the wallpaper or emoticons are replaced.
+        StartPlayingBell = Bell,
+        StartPlayingHorn = Horn,
+        StopPlaying = PersistentDesktopNotification,
+        BackgroundWallpaper = Wallpaper,
+        CustomEmoticon = Emoticons
     }
 }

@@ -331,7 +331,10 @@ namespace Solrovex.StarkDocuments
                 }
                 else
                 {
-                    destinationStream.Write(outBuffer, 0, outBuffer.Length);
+                    // A padding the cipher leaves on the last block (zeros) is cut at the original
+                    // size.
+                    outBufferLength = (int)Math.Min(outBufferLength, OriginalDataSize - originalDataSizeRead);
+                    destinationStream.Write(outBuffer, 0, outBufferLength);
                     // When decrypting, input bytes count toward ciphertext and output bytes toward
                     // plaintext; the encrypt branch swaps them.
                     destinationDataSize = checked(destinationDataSize + blockSizeRead);

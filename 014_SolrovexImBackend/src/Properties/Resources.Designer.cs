@@ -51,7 +51,9 @@ namespace Solrovex.ImBackend.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to 0&lt;_ProcessingPort_&gt;&lt;_UpnAlgId_&gt;&lt;_LongHostLabel_&gt;&lt;_ShortHostLabel_&gt;&lt;_EncryptionAcaType_&gt;&lt;_EncryptionPublicKeyInfo_&gt;&lt;_SigningAcaType_&gt;&lt;_VerificationPublicKeyInfo_&gt;.
+        ///   Looks up a localized string similar to Host name: {2}
+        ///UPN long host label: {0}
+        ///UPN short host label: {1}.
         /// </summary>
         internal static string AlternativePeerAddressClipTemplate {
             get {

@@ -23,9 +23,9 @@ namespace Solrovex.Controls
         public const TextOnImageAlignments FrameAlignmentDef = TextOnImageAlignments.BottomCenter;
         public const double FontSizeFractionMin = 0.005;
         public const double FontSizeFractionDef = 0.04;
-        public static readonly Color FontColorDef = Colors.White;
+        public static Color FontColorDef => Colors.White;
         public const double OutlineThicknessFractionMin = 0.01;
-        public static readonly Color OutlineColorDef = Colors.Black;
+        public static Color OutlineColorDef => Colors.Black;
         public const double OutlineThicknessFractionDef = 0.05;
         public const string FontFamilyNameDef = "Arial";
         public const bool IsBoldDef = true;
@@ -37,11 +37,12 @@ namespace Solrovex.Controls
         /// </summary>
         private TextOnImageAlignments _FrameAlignment;
         /// <summary>
-        /// The colors are saved and loaded through the text properties below, not through these
-        /// fields.
+        /// The colors are kept in the text form in which the text properties below save and load
+        /// them (FontColorDef and OutlineColorDef), so that the configuration loads where WPF is
+        /// missing.
         /// </summary>
-        private Color _FontColor = FontColorDef;
-        private Color _OutlineColor = OutlineColorDef;
+        private string _FontColor = "#FFFFFFFF";
+        private string _OutlineColor = "#FF000000";
 
         private int _WriteTextIfSizeMin = WriteTextIfSizeMinDef;
         private double _HorizontalMarginFraction = MarginFractionDef;
@@ -57,7 +58,8 @@ namespace Solrovex.Controls
 
         /// <summary>
         /// Each value goes through its setter's range check, so one value out of range makes the
-        /// constructor throw.
+        /// constructor throw. The colors come in their text form, as no constructor may take WPF
+        /// types: a type whose constructor does can't be serialized where WPF is missing.
         /// </summary>
         public TextOnImageConfiguration (
             int writeTextIfSizeMin,
@@ -65,7 +67,7 @@ namespace Solrovex.Controls
             double textWidthMaxFraction, double fontSizeFraction,
             double outlineThicknessFraction,
             string fontFamilyName, bool isBold, bool isItalic,
-            Color fontColor, Color outlineColor)
+            string fontColorText, string outlineColorText)
         {
             this.WriteTextIfSizeMin = writeTextIfSizeMin;
             this.HorizontalMarginFraction = horizontalMarginFraction;
@@ -76,19 +78,19 @@ namespace Solrovex.Controls
             this.FontFamilyName = fontFamilyName;
             this.IsBold = isBold;
             this.IsItalic = isItalic;
-            this.FontColor = fontColor;
-            this.OutlineColor = outlineColor;
+            this.FontColorText = fontColorText;
+            this.OutlineColorText = outlineColorText;
         }
 
         public Color FontColor
         {
             get
             {
-                return this._FontColor;
+                return ControlsUtils.GetColorFromText (this._FontColor);
             }
             protected set
             {
-                this._FontColor = value;
+                this._FontColor = Convert.ToString (value);
             }
         }
 
@@ -96,11 +98,11 @@ namespace Solrovex.Controls
         {
             get
             {
-                return this._OutlineColor;
+                return ControlsUtils.GetColorFromText (this._OutlineColor);
             }
             protected set
             {
-                this._OutlineColor = value;
+                this._OutlineColor = Convert.ToString (value);
             }
         }
 
@@ -252,19 +254,19 @@ namespace Solrovex.Controls
 
         /// <summary>
         /// Text form of FontColor for serialization. The setter writes the field directly and does
-        /// not go through the FontColor property.
+        /// not go through the FontColor property, so the text is read as a color when it is used.
         /// </summary>
         [Serialize ()]
         public String FontColorText
         {
             get
             {
-                return Convert.ToString (this.FontColor);
+                return this._FontColor;
             }
             protected set
             {
                 ValidationUtils.TextHasContent (value, nameof (this.FontColorText));
-                this._FontColor = ControlsUtils.GetColorFromText (value);
+                this._FontColor = value;
             }
         }
 
@@ -273,12 +275,12 @@ namespace Solrovex.Controls
         {
             get
             {
-                return Convert.ToString (this.OutlineColor);
+                return this._OutlineColor;
             }
             protected set
             {
                 ValidationUtils.TextHasContent (value, nameof (this.OutlineColorText));
-                this._OutlineColor = ControlsUtils.GetColorFromText (value);
+                this._OutlineColor = value;
             }
         }
     }
