@@ -58,7 +58,8 @@ namespace Solrovex.ApplicationBackend
                 _ResourceAssembly = value;
 
                 // Icons are loaded as manifest resources relative to a type, so the assembly must
-                // contain at least one type; the first one found is used.
+                // contain at least one type; the first one found that the compiler didn't generate
+                // (those stand in other namespaces) is used.
                 var foundTypes = _ResourceAssembly.GetTypes();
 
                 if (ArrayUtils.NoContent(foundTypes))
@@ -68,7 +69,7 @@ namespace Solrovex.ApplicationBackend
                         _ResourceAssembly.FullName));
                 }
 
-                TypeInResourceAssembly = foundTypes[0];
+                TypeInResourceAssembly = Array.Find(foundTypes, type => !type.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false)) ?? foundTypes[0];
             }
         }
 

@@ -312,7 +312,7 @@ namespace Solrovex.Im
                 }
                 if (e.Key == Key.T)
                 {
-                    UpdateLetterFlag(PostFlags.trash);
+                    UpdateLetterFlag(PostFlags.Trash);
                     e.Handled = true;
                     return;
                 }
@@ -858,7 +858,7 @@ namespace Solrovex.Im
                     {
                         shortcutKey = "O";
                     }
-                    else if (Post.EqualFlags(flag, PostFlags.trash.ToString()))
+                    else if (Post.EqualFlags(flag, PostFlags.Trash.ToString()))
                     {
                         shortcutKey = "T";
                     }

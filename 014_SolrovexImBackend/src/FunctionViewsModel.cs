@@ -76,8 +76,8 @@ namespace Solrovex.ImBackend
 				OnPropertyChanged("CurrentRegistration");
 
 				// Clearing the control makes the old control run ExitingUi. The control for the
-				// new registration is only created, and only runs EnteringUi, when it is set
-				// through the setter.
+				// new registration is created, and runs EnteringUi, on the next read of
+				// CurrentControl.
 				CurrentControl = null;
 				
 			}
@@ -92,12 +92,12 @@ namespace Solrovex.ImBackend
 
 				if (CurrentRegistration != null)
 				{
-					// Controls built here bypass the setter, so EnteringUi is not called for them.
-					// When the registration yields nothing of type AppViewUserControl, the field
-					// stays null and the next read tries again.
-					_CurrentControl = CurrentRegistration.GetViewUserControl(ApplicationModel) as AppViewUserControl;
-					if (_CurrentControl != null)
-						OnPropertyChanged("CurrentControl");
+					// Controls built here go through the setter, so they run EnteringUi. When the
+					// registration yields nothing of type AppViewUserControl, the field stays null
+					// and the next read tries again.
+					AppViewUserControl control = CurrentRegistration.GetViewUserControl(ApplicationModel) as AppViewUserControl;
+					if (control != null)
+						CurrentControl = control;
 				}
 
 				return _CurrentControl;

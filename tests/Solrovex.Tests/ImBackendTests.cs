@@ -23,6 +23,7 @@ namespace Solrovex.Tests
     /// Alice and Bob. Where a dialog works (GenerateIdentityWindow, the Process...DocumentWindows), the test does what
     /// the window does; the file the user picks is a temporary one.
     /// </summary>
+    [Collection(nameof(ImConfiguration))]
     public class ImBackendTests
     {
         private const string Password = "APassword123";

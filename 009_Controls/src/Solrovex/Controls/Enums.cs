@@ -87,7 +87,9 @@ namespace Solrovex.Controls
         Close,
         CloseApplication,
         CheckForQuestion,
-        Manual,
-        CceptedMinimize
+
+        // The names callers use: the Close button closes, and a minimize keeps the window open.
+        Manual = Close,
+        CceptedMinimize = None
     }
 }
