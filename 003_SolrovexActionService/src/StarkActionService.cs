@@ -47,8 +47,11 @@ namespace Solrovex.ActionService
             TallyApprovals approval = requestContext.AnonymousKnowledge is Tally tally ? tally.Approval :
                 ((CreateAccountClientProgress)requestContext.AnonymousKnowledge).Approval;
 
+            // The vault as stored now: the service's copy is the one loaded when it started, before any edit.
+            Vault vault = (Vault)serviceContext.Transaction.LoadSheaf(serviceContext.Vault.InstanceLocator, StorehouseRealms.ProcessingIdentityContainers,
+                typeof(Vault), SheafLocks.None, out _);
             Presenter presenter = ActionProcessorStorehouseUtils.GetPresenter(serviceContext.Transaction, actionRequest.MacAlg,
-                actionRequest.AsymmSigningPaddingAlg, serviceContext.Vault, approval, actionRequest.SignatureHashSerializer);
+                actionRequest.AsymmSigningPaddingAlg, vault, approval, actionRequest.SignatureHashSerializer);
             return new CreateAccountAnonymousActionResponse(requestContext.ActionResponseLocator, actionRequest, null, presenter);
         }
 

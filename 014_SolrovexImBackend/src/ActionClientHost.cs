@@ -156,19 +156,19 @@ namespace Solrovex.ImBackend
         {
             // Invoke blocks the calling background thread until the UI thread has run the update,
             // so models are touched only on the dispatcher thread.
-            this.ApplicationModel.Dispatcher.Invoke(delegate()
+            this.InvokeOnUiThread(delegate()
             {
                 this.UpdateUiRevokedServiceVaultOnUiThread(serviceUpn);
-            }, DispatcherPriority.Background);
+            });
         }
 
 
         public void UpdateUi(ActionClientHostUpdateUiContext updateUiContext)
         {
-            this.ApplicationModel.Dispatcher.Invoke(delegate()
+            this.InvokeOnUiThread(delegate()
             {
                 this.UpdateUiOnUiThread(updateUiContext);
-            }, DispatcherPriority.Background);
+            });
         }
 
 
@@ -181,19 +181,19 @@ namespace Solrovex.ImBackend
 
             // Invoke returns object, so the result is cast back; a null from the UI thread comes
             // through as null.
-            return this.ApplicationModel.Dispatcher.Invoke(delegate()
+            return this.InvokeOnUiThread(delegate()
             {
                 return this.GetEmoticonDescriptorFromSymbolOnUiThread(emoticonSymbol);
-            }, DispatcherPriority.Background) as EmoticonSymbolDescriptor;
+            }) as EmoticonSymbolDescriptor;
         }
 
 
         public void UpdateWithCustomEmoticons(Strings fileNames)
         {
-            this.ApplicationModel.Dispatcher.Invoke(delegate()
+            this.InvokeOnUiThread(delegate()
             {
                 this.UpdateWithCustomEmoticonsOnUiThread(fileNames);
-            }, DispatcherPriority.Background);
+            });
         }
 
 

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Threading;
 using Solrovex.ActionProcessor;
 using Solrovex.Kernel;
@@ -64,16 +65,62 @@ namespace Solrovex.ImBackend
             }
         }
 
+
+        /// <summary>
+        /// Runs the method on the UI thread at background priority and waits for it, as Dispatcher.Invoke
+        /// does, rethrowing its exception here; Mono's Dispatcher implements BeginInvoke only.
+        /// </summary>
+        protected T InvokeOnUiThread<T>(Func<T> method)
+        {
+            // On the UI thread itself the method runs at once, as Invoke runs it.
+            if (this.ApplicationModel.Dispatcher.CheckAccess())
+                return method();
+
+            T result = default(T);
+            Exception error = null;
+            ManualResetEventSlim finished = new ManualResetEventSlim();
+            DispatcherOperation operation = this.ApplicationModel.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)delegate()
+            {
+                try
+                {
+                    result = method();
+                }
+                catch (Exception exception)
+                {
+                    error = exception;
+                }
+                finally
+                {
+                    finished.Set();
+                }
+            });
+            // A dispatcher that has shut down aborts the operation, and Invoke then returns.
+            operation.Aborted += delegate { finished.Set(); };
+            if (operation.Status != DispatcherOperationStatus.Aborted)
+                finished.Wait();
+
+            if (error != null)
+                throw ExceptionUtils.PreserveStackTrace(error);
+
+            return result;
+        }
+
+
+        protected void InvokeOnUiThread(Action method)
+        {
+            this.InvokeOnUiThread<object>(delegate() { method(); return null; });
+        }
+
         #endregion
 
         #region IActionProcessorHost Members
 
         public bool CheckMaintenance()
         {
-            object output = this.ApplicationModel.Dispatcher.Invoke(delegate()
+            object output = this.InvokeOnUiThread(delegate()
             {
                 return this.CheckMaintenanceOnUiThread();
-            }, DispatcherPriority.Background);
+            });
 
             // A null result from the dispatcher counts as no maintenance, so the unboxing below
             // never sees null.

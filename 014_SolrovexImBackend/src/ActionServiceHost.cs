@@ -79,10 +79,10 @@ namespace Solrovex.ImBackend
         {
             // The service side waits for the UI update on the dispatcher at background priority,
             // like the client host does.
-            this.ApplicationModel.Dispatcher.Invoke(delegate()
+            this.InvokeOnUiThread(delegate()
             {
                 this.UpdateUiOnUiThread(updateUiContext);
-            }, System.Windows.Threading.DispatcherPriority.Background);
+            });
         }
 
         #endregion

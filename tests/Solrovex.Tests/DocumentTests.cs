@@ -29,8 +29,6 @@ namespace Solrovex.Tests
         static DocumentTests()
         {
             TestSetup.Init();
-            EntropyPool.SetInstance(new Mash(new Utf8(), new Sha512(), new Rijndael256(SymmPaddings.PKCS7)));
-            EntropyPool.SetContainsRealEntropy();
         }
 
         private static MacAlg Mac() => new Bck(new Sha512());

@@ -55,7 +55,7 @@ namespace Solrovex.Tests
         }
 
         // As AddVault and GenerateIdentityWindow: the level's algorithms, on the storehouse's most recent port.
-        private static PrivateIdentity GenerateIdentity(IStorehouseProvider provider, AlgorithmSecurityLevel level)
+        internal static PrivateIdentity GenerateIdentity(IStorehouseProvider provider, AlgorithmSecurityLevel level)
         {
             ushort port = StorehouseUtils.LoadConfiguration<ImStorehouseConfiguration>(provider).ActionServiceListeners.GetMostRecent().ProcessingPort;
             AsymmAlg encryptionAca = Pool.GetAsymmAlg(level), signingAca = Pool.GetAsymmAlg(level);

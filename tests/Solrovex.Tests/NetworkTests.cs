@@ -28,26 +28,11 @@ namespace Solrovex.Tests
     /// </summary>
     public class NetworkTests
     {
-        private static readonly Lazy<Vault> Alice = new Lazy<Vault>(() => NewVault("Alice"));
-        private static readonly Lazy<Vault> Bob = new Lazy<Vault>(() => NewVault("Bob"));
-
         static NetworkTests()
         {
             TestSetup.Init();
             // Read once, when the PNRP cloud is first used.
             Environment.SetEnvironmentVariable("PNRP_FOLDER", Path.Combine(Path.GetTempPath(), "SolrovexNetworkTests" + Guid.NewGuid().ToString("N")));
-        }
-
-        private static Vault NewVault(string entityName)
-        {
-            var lop = new LongOperationProgress(null);
-            AsymmAlg encryptionAca = new Rsa2048(), signingAca = new Rsa2048();
-            lop.Start();
-            encryptionAca.GenerateKeyPair(lop);
-            signingAca.GenerateKeyPair(lop);
-            lop.Stop();
-            var identity = new PrivateIdentity(new Pream16(), ActionProcessorUtils.GetRandomServiceProcessingPort(), encryptionAca, signingAca);
-            return new Vault(CryptoUtils.GetLocator(), 32, identity, new Appendix(entityName + " Example"));
         }
 
         // A listener on the loopback address; returns what the given frame receives from the first connection.
@@ -69,7 +54,7 @@ namespace Solrovex.Tests
         [Fact]
         public async Task RequestSentOverLoopbackArrivesWholeAndVerifiedAndOversizedFrameIsRefused()
         {
-            Vault alice = Alice.Value, bob = Bob.Value;
+            Vault alice = DocumentTests.Alice.Value, bob = DocumentTests.Bob.Value;
             Upn bobUpn = bob.LocalUpn;
             // As ActionClientChannel: a signed request in an envelope for the recipient UPN, obfuscated with its key.
             var request = new ResolveUpnAnonymousActionRequest(CryptoUtils.GetLocator(0), new Bck(new Sha512()), new Vshs(new Utf8(), new Sha512()),
@@ -107,7 +92,7 @@ namespace Solrovex.Tests
         [Fact]
         public void VaultUpnsResolveWhileRegisteredAndNotAfterStop()
         {
-            Vault alice = Alice.Value;
+            Vault alice = DocumentTests.Alice.Value;
             Func<Upn, PeerNameRecordCollection> resolve = upn => new PeerNameResolver().Resolve(new PeerName(upn.Classifier, PeerNameType.Unsecured), PnrpConsts.Cloud);
             var registration = new VaultPeerRegistration(alice);
             registration.Start();
