@@ -75,6 +75,14 @@ namespace NetFwTypeLib
 	[System.Runtime.InteropServices.ComImport()]
 	public interface INetFwPolicy2
 	{
+		[System.Runtime.InteropServices.DispId(1)]
+		int CurrentProfileTypes
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(1)]
+			get;
+		}
+
 		/// <summary>
 		/// The profile-indexed property is exposed as an indexer. IndexerName gives it the COM name
 		/// FirewallEnabled in metadata, so binding still works.
@@ -93,6 +101,17 @@ namespace NetFwTypeLib
 			set;
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+		[System.Runtime.CompilerServices.SpecialName]
+		[System.Runtime.InteropServices.DispId(3)]
+		[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct)]
+		object get_ExcludedInterfaces([System.Runtime.InteropServices.In()] NET_FW_PROFILE_TYPE2_ profileType);
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+		[System.Runtime.CompilerServices.SpecialName]
+		[System.Runtime.InteropServices.DispId(3)]
+		void set_ExcludedInterfaces([System.Runtime.InteropServices.In()] NET_FW_PROFILE_TYPE2_ profileType, [System.Runtime.InteropServices.In(), System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct)] object interfaces);
+
 		/// <summary>
 		/// A property that takes a parameter cannot be written as a C# property. It is declared as
 		/// SpecialName get_/set_ methods that share one DispId, which together form the one COM
@@ -107,6 +126,26 @@ namespace NetFwTypeLib
 		[System.Runtime.CompilerServices.SpecialName]
 		[System.Runtime.InteropServices.DispId(4)]
 		void set_BlockAllInboundTraffic([System.Runtime.InteropServices.In()] NET_FW_PROFILE_TYPE2_ profileType, [System.Runtime.InteropServices.In()] bool Block);
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+		[System.Runtime.CompilerServices.SpecialName]
+		[System.Runtime.InteropServices.DispId(5)]
+		bool get_NotificationsDisabled([System.Runtime.InteropServices.In()] NET_FW_PROFILE_TYPE2_ profileType);
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+		[System.Runtime.CompilerServices.SpecialName]
+		[System.Runtime.InteropServices.DispId(5)]
+		void set_NotificationsDisabled([System.Runtime.InteropServices.In()] NET_FW_PROFILE_TYPE2_ profileType, [System.Runtime.InteropServices.In()] bool disabled);
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+		[System.Runtime.CompilerServices.SpecialName]
+		[System.Runtime.InteropServices.DispId(6)]
+		bool get_UnicastResponsesToMulticastBroadcastDisabled([System.Runtime.InteropServices.In()] NET_FW_PROFILE_TYPE2_ profileType);
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+		[System.Runtime.CompilerServices.SpecialName]
+		[System.Runtime.InteropServices.DispId(6)]
+		void set_UnicastResponsesToMulticastBroadcastDisabled([System.Runtime.InteropServices.In()] NET_FW_PROFILE_TYPE2_ profileType, [System.Runtime.InteropServices.In()] bool disabled);
 
 		/// <summary>
 		/// Each access returns the policy's live rule collection. Rules added through it take
@@ -143,6 +182,21 @@ namespace NetFwTypeLib
 
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
 			[System.Runtime.InteropServices.DispId(1)]
+			[param: System.Runtime.InteropServices.In()]
+			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
+			set;
+		}
+
+		[System.Runtime.InteropServices.DispId(2)]
+		string Description
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(2)]
+			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
+			get;
+
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(2)]
 			[param: System.Runtime.InteropServices.In()]
 			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
 			set;
@@ -263,6 +317,21 @@ namespace NetFwTypeLib
 			set;
 		}
 
+		[System.Runtime.InteropServices.DispId(10)]
+		string IcmpTypesAndCodes
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(10)]
+			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
+			get;
+
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(10)]
+			[param: System.Runtime.InteropServices.In()]
+			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
+			set;
+		}
+
 		[System.Runtime.InteropServices.DispId(11)]
 		NET_FW_RULE_DIRECTION_ Direction
 		{
@@ -273,6 +342,21 @@ namespace NetFwTypeLib
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
 			[System.Runtime.InteropServices.DispId(11)]
 			[param: System.Runtime.InteropServices.In()]
+			set;
+		}
+
+		[System.Runtime.InteropServices.DispId(12)]
+		object Interfaces
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(12)]
+			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct)]
+			get;
+
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(12)]
+			[param: System.Runtime.InteropServices.In()]
+			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct)]
 			set;
 		}
 
@@ -304,6 +388,21 @@ namespace NetFwTypeLib
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
 			[System.Runtime.InteropServices.DispId(14)]
 			[param: System.Runtime.InteropServices.In()]
+			set;
+		}
+
+		[System.Runtime.InteropServices.DispId(15)]
+		string Grouping
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(15)]
+			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
+			get;
+
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(15)]
+			[param: System.Runtime.InteropServices.In()]
+			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
 			set;
 		}
 
@@ -359,12 +458,29 @@ namespace NetFwTypeLib
 	[System.Runtime.InteropServices.ComImport()]
 	public interface INetFwRules : System.Collections.IEnumerable
 	{
+		[System.Runtime.InteropServices.DispId(1)]
+		int Count
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+			[System.Runtime.InteropServices.DispId(1)]
+			get;
+		}
+
 		/// <summary>
 		/// This adds the rule to the live policy.
 		/// </summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
 		[System.Runtime.InteropServices.DispId(2)]
 		void Add([System.Runtime.InteropServices.In(), System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] NetFwTypeLib.INetFwRule rule);
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+		[System.Runtime.InteropServices.DispId(3)]
+		void Remove([System.Runtime.InteropServices.In(), System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string Name);
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall, MethodCodeType = System.Runtime.CompilerServices.MethodCodeType.Runtime)]
+		[System.Runtime.InteropServices.DispId(4)]
+		[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
+		NetFwTypeLib.INetFwRule Item([System.Runtime.InteropServices.In(), System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string Name);
 
 		/// <summary>
 		/// DispId -4 is the standard enumerator ID. The custom marshaler turns the COM enumerator
