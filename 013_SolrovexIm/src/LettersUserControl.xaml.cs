@@ -288,25 +288,25 @@ namespace Solrovex.Im
             {
                 if (e.Key == Key.A)
                 {
-                    UpdateLetterFlag(PostFlags.none);
+                    UpdateLetterFlag(PostFlags.Archive);
                     e.Handled = true;
                     return;
                 }
                 if (e.Key == Key.F)
                 {
-                    UpdateLetterFlag(PostFlags.flagged);
+                    UpdateLetterFlag(PostFlags.Favorite);
                     e.Handled = true;
                     return;
                 }
                 if (e.Key == Key.M)
                 {
-                    UpdateLetterFlag(PostFlags.moved);
+                    UpdateLetterFlag(PostFlags.Main);
                     e.Handled = true;
                     return;
                 }
                 if (e.Key == Key.O)
                 {
-                    UpdateLetterFlag(PostFlags.nonspam);
+                    UpdateLetterFlag(PostFlags.Ongoing);
                     e.Handled = true;
                     return;
                 }
@@ -842,19 +842,19 @@ namespace Solrovex.Im
                     string shortcutKey = null;
                     // These letters must match the Shift+key bindings in
                     // LettersListBox_PreviewKeyDown, or the shown shortcuts will lie.
-                    if(Post.EqualFlags(flag, PostFlags.none.ToString()))
+                    if(Post.EqualFlags(flag, PostFlags.Archive.ToString()))
                     {
                         shortcutKey = "A";
                     }
-                    else if (Post.EqualFlags(flag, PostFlags.flagged.ToString()))
+                    else if (Post.EqualFlags(flag, PostFlags.Favorite.ToString()))
                     {
                         shortcutKey = "F";
                     }
-                    else if (Post.EqualFlags(flag, PostFlags.moved.ToString()))
+                    else if (Post.EqualFlags(flag, PostFlags.Main.ToString()))
                     {
                         shortcutKey = "M";
                     }
-                    else if (Post.EqualFlags(flag, PostFlags.nonspam.ToString()))
+                    else if (Post.EqualFlags(flag, PostFlags.Ongoing.ToString()))
                     {
                         shortcutKey = "O";
                     }

@@ -25,11 +25,4 @@ public enum PostFlags
 	/// Deleted letter (not completely deleted).
 	/// </summary>
 	Trash
-,	/// <summary>
-	/// The labels a letter gets from its quick flag keys.
-	/// </summary>
-	none
-,	flagged
-,	moved
-,	nonspam
 }
