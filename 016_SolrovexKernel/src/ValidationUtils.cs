@@ -183,7 +183,7 @@ namespace              Solrovex.Kernel
                     case TextValidations.ShortCommand: sizeMax = 1000; break;
                     case TextValidations.ShortNote: sizeMax = 100; break;
                     case TextValidations.TinyNote: sizeMax = 30; break;
-                    case TextValidations.Upn: sizeMax = 150; break;
+                    case TextValidations.Upn: sizeMax = 200; break;
                     case TextValidations.Url: sizeMax = 32766; break;
                     default: break;
                 }
