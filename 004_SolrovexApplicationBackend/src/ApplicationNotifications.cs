@@ -12,10 +12,10 @@ namespace Solrovex.ApplicationBackend
 		NewLetter,
 
 		// The names the program notifies with: all started, a UPN not registered while the
-		// resolvers are used, the services started without them, and a received letter.
+		// resolvers are used, a service not started while they are unused, and a received letter.
 		Standard = AllStarted,
 		ErrorsUpn = OneNotStarted,
-		ErrorsNaked = AllServicesStarted,
+		ErrorsNaked = OneNotStarted,
 		NewTransientLetter = NewLetter
 		}
 	}

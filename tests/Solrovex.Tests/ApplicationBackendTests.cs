@@ -181,7 +181,7 @@ namespace Solrovex.Tests
         [InlineData(ApplicationNotifications.Standard, false, "All UPNs and services are started (No Internet PNRP)")]
         [InlineData(ApplicationNotifications.ErrorsUpn, true, "At least 1 UPN / service is not started")]
         [InlineData(ApplicationNotifications.ErrorsUpn, false, "At least 1 UPN / service is not started (No Internet PNRP)")]
-        [InlineData(ApplicationNotifications.ErrorsNaked, false, "All services are started (PNRP is unused)")]
+        [InlineData(ApplicationNotifications.ErrorsNaked, false, "At least 1 UPN / service is not started (No Internet PNRP)")]
         [InlineData(ApplicationNotifications.NewTransientLetter, true, "You have a new letter")]
         [InlineData(ApplicationNotifications.NewTransientLetter, false, "You have a new letter (No Internet PNRP)")]
         public void TrayTooltipNamesTheNotificationState(ApplicationNotifications notification, bool alternativePeerAddressWillBeAccepted, string tooltip)
