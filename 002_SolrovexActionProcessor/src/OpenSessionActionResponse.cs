@@ -16,17 +16,11 @@ public class OpenSessionActionResponse : ActionResponseWithInitiator
     public OpenSessionActionResponse(Locator instanceLocator, ActionRequestWithInitiator actionRequest,
         SecondaryProcessingState secondaryProcessingState) : base(instanceLocator, actionRequest, secondaryProcessingState)
     { }
-    public OpenSessionActionResponse(Locator instanceLocator, ActionRequestWithInitiator actionRequest,
-        SecondaryProcessingState secondaryProcessingState, ushort processingPort) :
-        base(instanceLocator, actionRequest, secondaryProcessingState)
-    {
-        ProcessingPort = processingPort;
-    }
 
 
 
     /// <summary>
-    /// Set by the service that opens the session, or by the serializer; port 0 is rejected.
+    /// Only set through the serializer or derived types; port 0 is rejected.
     /// </summary>
     [Serialize]
     public ushort ProcessingPort

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Solrovex.ActionProcessor;
 using Solrovex.Cloning;
 using Solrovex.CoreDocuments;
@@ -177,51 +176,6 @@ namespace Solrovex.ActionService
             // The request's sizes follow the frames sent, for the next frame and the progress shown.
             file.CurrentSize += filePart.Length;
             return actionResponse;
-        }
-
-        /// <summary>
-        /// Keeps the public part of a session opened by the initiator, as this peer's copy between the
-        /// two parties, and answers with the port on which the session is served.
-        /// </summary>
-        public ActionResponse ProcessOpenSession(OpenSessionActionRequest actionRequest, ActionRequestWithInitiatorContext requestContext)
-        {
-            ValidationUtils.ObjectHasContent(actionRequest, nameof(actionRequest));
-            ValidationUtils.ObjectHasContent(requestContext, nameof(requestContext));
-
-            ActionServiceContext serviceContext = requestContext.ServiceContext;
-            InteractionSession session = new InteractionSession(actionRequest.Session, actionRequest.InitiatorUpnFingerprint, actionRequest.RecipientUpnFingerprint);
-            SheafExistenceModes sessionExistence = serviceContext.Transaction.SheafExists(session, StorehouseRealms.InteractionSessions);
-            if (sessionExistence == SheafExistenceModes.ExistsDifferent)
-            {
-                throw new FatalCrossServiceException("A different session with the same locator already exists.", null,
-                    new ExceptionDetail("Session locator", session.InstanceLocator));
-            }
-            if (sessionExistence == SheafExistenceModes.None)
-                serviceContext.Transaction.AddSheaf(session, StorehouseRealms.InteractionSessions);
-
-            return new OpenSessionActionResponse(requestContext.ActionResponseLocator, actionRequest, null, serviceContext.ProcessingPort);
-        }
-
-        /// <summary>
-        /// Answers with a file that the user has put directly in the root save folder; the subfolders,
-        /// where received attached files are saved, are never served.
-        /// </summary>
-        public ActionResponse ProcessGetFile(GetFileAnonymousActionRequest actionRequest, ActionRequestContext requestContext)
-        {
-            ValidationUtils.ObjectHasContent(actionRequest, nameof(actionRequest));
-            ValidationUtils.ObjectHasContent(requestContext, nameof(requestContext));
-
-            ActionServiceContext serviceContext = requestContext.ServiceContext;
-            string fileName = actionRequest.FileName;
-            if (fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || fileName.Trim('.').Length == 0)
-            {
-                throw new FatalCrossServiceException("Only the name of a file of the root save folder may be requested.", null,
-                    new ExceptionDetail("File name", fileName));
-            }
-
-            byte[] fileContent = FileUtils.Read(Path.Combine(serviceContext.ProcessorConfiguration.RootSaveFolderName, fileName), true);
-            return new GetFileAnonymousActionResponse(requestContext.ActionResponseLocator, actionRequest, null,
-                serviceContext.Vault.GetSolitaryIdentity(), fileContent);
         }
     }
 }

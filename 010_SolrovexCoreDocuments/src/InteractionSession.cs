@@ -52,21 +52,9 @@ namespace Solrovex.CoreDocuments
             // bytes, so other sizes throw.
             if (symmEncryptionKeySize <= 0)
                 symmEncryptionKeySize = 32;
-            // The key is drawn fresh from the entropy pool, never passed in.
+            // The key is drawn fresh from the entropy pool on each construction, never passed in.
             this.SymmEncryptionKey = EntropyPool.GetBytes(symmEncryptionKeySize, true);
 		}
-
-
-        /// <summary>
-        /// The recipient's copy of a session received as its public part, with the two parties.
-        /// </summary>
-        public InteractionSession(InteractionSession publicSession, Locator initiatorUpnFingerprint, Locator recipientUpnFingerprint): base(publicSession.InstanceLocator)
-        {
-            this.InitiatorUpnFingerprint = initiatorUpnFingerprint;
-            this.RecipientUpnFingerprint = recipientUpnFingerprint;
-            this.DocumentExpirationTime = publicSession.DocumentExpirationTime;
-            this.SymmEncryptionKey = publicSession.SymmEncryptionKey;
-        }
 
 
         /// <summary>
