@@ -29,7 +29,7 @@ public class DownloadFilesActionResponse : ActionResponseWithInitiator, IMultifr
 
 
 
-    [Serialize(MustBeDeserialized = false)]
+    [Serialize]
     public AttachedFileName FileName
     {
         get => _FileName;
