@@ -99,9 +99,9 @@ namespace Solrovex.ActionProcessor {
         public string Subject {
             get => _Subject;
             protected set {
-                // The limits passed differ from those for State and Message, so Subject's rules
-                // are not interchangeable with theirs.
-                ValidationUtils.Text(value, -1, -1, TextValidations.SingleLine, nameof(Subject));
+                // The limits passed match those for State and Message, so an absent subject is
+                // accepted like theirs.
+                ValidationUtils.Text(value, -2, -1, TextValidations.SingleLine, nameof(Subject));
                 _Subject = value;
             }
         }
