@@ -69,6 +69,7 @@ namespace Solrovex.ActionProcessor
         /// <summary>
         ///     Gets the upn resolver processing port.
         /// </summary>
+        [Serialize]
         public ushort ProcessingPort
         {
             get { return _ProcessingPort; }
