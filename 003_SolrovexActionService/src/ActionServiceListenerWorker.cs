@@ -168,14 +168,14 @@ public class ActionServiceListenerWorker
   double neededSeconds;
 
   // Busy-waits until the aligned deadline. For example, with a 0.1 s roundoff, 0.23 s elapsed and
-  // no random step, the deadline is 0.3 s after the start. A remaining time above one second ends
-  // the wait at once, so a large or wrapped value can never stall the worker.
+  // no random step, the deadline is 0.3 s after the start. A remaining time above two roundoff
+  // periods ends the wait at once, so a large or wrapped value can never stall the worker.
   do
     {
     neededSeconds = HighResolutionTimer.TicksToSeconds(checked(
       processingStartTicks + waitingTicks - HighResolutionTimer.GetTicks()));
 
-    if(neededSeconds <= 0 || neededSeconds > 1) break;
+    if(neededSeconds <= 0 || neededSeconds > 2 * timingAttackProtectionRoundoff) break;
     }
     while(true);
   }
@@ -387,7 +387,7 @@ public class ActionServiceListenerWorker
         ((UpnEncryptedEnvelope)requestEnvelope).RecipientUpnFingerprint;
 
       // The fingerprint claimed inside the envelope must match the UPN that revealed it.
-      if(!recipientUpn.Fingerprint.Equals(recipientUpnFingerprint))
+      if(!recipientUpn.Equals(recipientUpnFingerprint))
       {
       string messageS = string.Format(
         "The revealed recipient UPN fingerprint \"{0}\" is different than the one from the action request \"{1}\".",
