@@ -177,7 +177,7 @@ namespace Solrovex.ApplicationBackend
          // Action response sheafs
          SpeckleFilter initiatorFingerprintFilter2 = new SpeckleFilter("ActionResponse.InitiatorUpnFingerprint#4", localUpnFingerprint);
          SpeckleFilter recipientFingerprintFilter2 = new SpeckleFilter("ActionResponse.RecipientUpnFingerprint#5", remoteUpnFingerprint);
-         transaction.DeleteSheafs(PortableTypes.FindAllDerived(typeof(ActionRequest)), new SpeckleFilters(initiatorFingerprintFilter2, recipientFingerprintFilter2), "ServiceSentActionResponses");
+         transaction.DeleteSheafs(PortableTypes.FindAllDerived(typeof(ActionResponse)), new SpeckleFilters(initiatorFingerprintFilter2, recipientFingerprintFilter2), "ServiceSentActionResponses");
 
          if (lop != null)lop.Progress(0.0, null);
 
