@@ -314,8 +314,8 @@ namespace Solrovex.ApplicationDocuments
         {
             get
             {
-                // Uses the Get form, so it relies on the flag filter being loaded.
-                return GetLoadedSpeckleFilter<String>("Post.Flag#7");
+                // Uses the try form, so a missing flag filter reads as null.
+                return TryGetLoadedSpeckleFilter<String>("Post.Flag#7", null);
             }
         }
 
