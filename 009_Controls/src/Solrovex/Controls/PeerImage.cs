@@ -97,7 +97,7 @@ public class PeerImage : NotifyPropertyChanged, IPeerImage, IDocument, IPortable
 			// Text that cannot be parsed is returned as stored rather than as "Unknown".
 			if (DateTime.TryParse(dateValue, out value))
 			{
-				return value.ToLocalTime().ToString("yyyy'-'MM'-'dd HH':'mm':'ss");
+				return (value.Kind == DateTimeKind.Unspecified ? value : value.ToLocalTime()).ToString("yyyy'-'MM'-'dd HH':'mm':'ss");
 			}
 			else
 			{
