@@ -129,8 +129,10 @@ namespace Solrovex.Controls
         /// <returns></returns>
         public ViewUserControl GetViewUserControl(IModel model)
         {
-            // Changing the model does not drop the cached control, so after the first call the
-            // returned control keeps the model it was built with.
+            // Changing the model drops the cached control, so the returned control is built
+            // with the given model.
+            if (model != Model)
+                _ViewUserControl = null;
             Model = model;
             return ViewUserControl;
         }
