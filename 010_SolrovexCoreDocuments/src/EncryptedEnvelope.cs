@@ -225,10 +225,10 @@ namespace Solrovex.CoreDocuments
                 deserializer = null;
                 return;
             }
-            envelope.DecryptEncryptableDocument(encryptableDocumentType, password, out deserializer);
             // The ciphertext is dropped once decrypted so the envelope keeps only the plain
             // document in memory.
-            envelope.ClearEncryptedDocumentValue();
+            if (envelope.DecryptEncryptableDocument(encryptableDocumentType, password, out deserializer))
+                envelope.ClearEncryptedDocumentValue();
         }
 
         public static EncryptedEnvelope LoadFromBuffer(byte[] buffer, object password, Type documentType,
