@@ -263,7 +263,7 @@ namespace Solrovex.CoreDocuments
         {
             // A stamp that already has a counter and meets its cost is returned unchanged, with
             // zero operations reported.
-            if (Counter > 0uL && GetCost() >= Cost)
+            if (Counter > 0uL && FulfillsSelfCost())
             { return 0; } // previously generated stamp is intact
 
             // starting conditions
