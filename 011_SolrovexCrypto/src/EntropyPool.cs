@@ -85,7 +85,7 @@ namespace Solrovex.Crypto
             // The external instance is merged with the global one while locked, so no other thread
             // reads or adds to the global state during the exchange.
             lock (InstanceLock)//Ensure pool instancing is atomic.
-                entropyAlg.Merge(Instance);
+                Instance.Merge(entropyAlg);
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace Solrovex.Crypto
             // Rounds up to whole bytes; for example a size of 5 asks for 3 bytes.
             byte[] data = GetBytes((size + 1) / 2, throwIfNoRealEntropy);
 
-            return TextUtils.ArrayToText16(data);
+            return TextUtils.ArrayToText16(data).Substring(0, size);
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace Solrovex.Crypto
             // aligned to 16, so 2 bytes.
             byte[] data = GetBytes(MathUtils.AlignUp(5 * size, 8) / 8, throwIfNoRealEntropy);
 
-            return TextUtils.ArrayToText32(data);
+            return TextUtils.ArrayToText32(data).Substring(0, size);
         }
 
         /// <summary>
