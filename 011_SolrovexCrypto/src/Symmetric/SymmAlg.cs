@@ -88,8 +88,8 @@ namespace Solrovex.Crypto.Symmetric {
 				.CreateDecryptionStreamWorker (padding, chaining, salt, key)
 				.ProcessFinal (buffer, offset, count);
 			// Removing the padding shortens the data by at most one block.
-			if (decryptedBuffer.Length < buffer.Length - offset - this.AlgSizeBytes || decryptedBuffer.Length > buffer.Length - offset) {
-				throw new ValidationException ($"The size of the decrypted data must be between [{buffer.Length - offset - this.AlgSizeBytes}...{buffer.Length - offset}] bytes, not {decryptedBuffer.Length}.");
+			if (decryptedBuffer.Length < count - this.AlgSizeBytes || decryptedBuffer.Length > count) {
+				throw new ValidationException ($"The size of the decrypted data must be between [{count - this.AlgSizeBytes}...{count}] bytes, not {decryptedBuffer.Length}.");
 			}
 			return decryptedBuffer;
 		}
