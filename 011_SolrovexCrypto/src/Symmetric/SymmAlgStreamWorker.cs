@@ -95,7 +95,7 @@ namespace Solrovex.Crypto.Symmetric {
 			ValidationUtils.ArrayHasContent (inputBuffer, "inputBuffer");
 			ValidationUtils.Integer (inputOffset, 0, checked ( inputBuffer.Length - 1 ), "inputOffset");
 			ValidationUtils.Integer (inputCount, 1, checked ( inputBuffer.Length - inputOffset ), "inputCount");
-			ValidationUtils.ArrayHasContent (outputBuffer, "outputBuffer");
+			ValidationUtils.ObjectHasContent (outputBuffer, "outputBuffer");
 			int algSize = SymmAlg.AlgSizeBytes;
 			int outputSize = this.GetTransformOutputSize (inputCount);
 			ValidationUtils.Integer (outputOffset, 0, checked ( outputBuffer.Length - outputSize ), "outputOffset");
@@ -227,7 +227,7 @@ namespace Solrovex.Crypto.Symmetric {
 			byte[] outputBuffer = new byte[ outputBlockCount ];
 			int currentOffset = 0;
 			int inputBlockCount = checked ( inputCount / algSize * algSize );
-			int outputCount = this.TransformBlocks (inputBuffer, inputOffset, inputBlockCount, outputBuffer, currentOffset);
+			int outputCount = inputBlockCount > 0 ? this.TransformBlocks (inputBuffer, inputOffset, inputBlockCount, outputBuffer, currentOffset) : 0;
 			// A held-back block makes the output one block short, so either count is accepted.
 			if (outputCount != inputBlockCount && outputCount != checked ( inputBlockCount - algSize )) {
 				throw new ValidationException ($"The symmetric encryption algorithm has processed {outputCount} bytes instead of {inputBlockCount} bytes.");
