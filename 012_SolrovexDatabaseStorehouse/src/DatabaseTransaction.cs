@@ -2544,6 +2544,9 @@ public abstract class DatabaseTransaction : IStorehouseTransaction
 		}
 		catch (Exception exception)
 		{
+			// Close only releases resources when IsOpen is set, so it is set here to release
+			// whatever was created before the failure.
+			IsOpen = true;
 			Close();
 			// The original exception is rethrown with its stack trace, not wrapped, so callers see
 			// the real failure from provider, connection or transaction setup.
