@@ -108,12 +108,14 @@ namespace Solrovex.Im
 
             LoadTimeConsumingInformationOfLetters();
 
+            ((INotifyCollectionChanged)LettersListBox.Items).CollectionChanged -= LettersListBox_CollectionChanged;
             ((INotifyCollectionChanged)LettersListBox.Items).CollectionChanged += LettersListBox_CollectionChanged;
 
             ControlsUtils.FocusTextBox(DraftMessageTextBox, true);
 
             // Polls every 0.5 seconds and loads expensive per-letter details only for the rows on
             // screen, only while the user is idle.
+            if (LoadTimeConsumingInformationOfVisibleLettersTimer != null) { LoadTimeConsumingInformationOfVisibleLettersTimer.Stop(); }
             LoadTimeConsumingInformationOfVisibleLettersTimer = new DispatcherTimer();
             LoadTimeConsumingInformationOfVisibleLettersTimer.Interval = TimeSpan.FromSeconds(LoadTimeConsumingInformationOfVisibleLettersTimerTimespan);
             LoadTimeConsumingInformationOfVisibleLettersTimer.Tick += LoadTimeConsumingInformationOfVisibleLettersTimer_Tick;
