@@ -82,7 +82,8 @@ public abstract class BackgroundOperationWindow : AppViewWindow
         if (e.Error != null)
         {
             Error = e.Error;
-            DialogResult = false;
+            if (IsVisible == true)
+                DialogResult = false;
             return;
         }
 
