@@ -40,7 +40,7 @@ public partial class CommandLinesOutputWindow : AppViewWindow, IFloatingWindow
     {
         if (Keyboard.Modifiers == ModifierKeys.None && e.Key == Key.Escape)
         {
-            ControlsUtils.SetApplicationVisibility(ApplicationVisibilities.Hidden);
+            ControlsUtils.SetWindowVisibility(this, ApplicationVisibilities.Hidden);
             e.Handled = true;
             return;
         }
