@@ -506,9 +506,8 @@ namespace Solrovex.Kernel
 
             foreach (var sourceFileName in sourceFolderFileNames)
             {
-                // The extension filter is applied to folder names too, so a folder whose name has
-                // no listed extension is skipped unless the filter is empty.
-                if (!HasExtension(sourceFileName, filterFileExtensions))
+                // The extension filter is applied to file names only; folders are always processed.
+                if (!Directory.Exists(sourceFileName) && !HasExtension(sourceFileName, filterFileExtensions))
                 {
                     continue;
                 }
@@ -680,10 +679,10 @@ namespace Solrovex.Kernel
             var fileNameTemp   = fileName + TempFileExtension;
             var fileNameBackup = fileName + BackupFileExtension;
 
+            CreateFolder(Path.GetDirectoryName(fileNameTemp));
+
             // Any temporary file left by an earlier interrupted save is removed before writing.
             File.Delete(fileNameTemp);
-
-            CreateFolder(Path.GetDirectoryName(fileNameTemp));
 
             File.WriteAllBytes(fileNameTemp, buffer);
 
@@ -707,6 +706,11 @@ namespace Solrovex.Kernel
         public static string GetFileNameToRead(string fileName)
         {
             ValidationUtils.TextHasContent(fileName, nameof(fileName));
+
+            if (File.Exists(fileName))
+            {
+                return fileName;
+            }
 
             var fileNameTemp   = fileName + TempFileExtension;
             // A non-empty temporary file is preferred, as it is left only when a save was

@@ -106,8 +106,12 @@ namespace Solrovex.Tests
             configuration.LastOpenedStorehouseFileName = fileName;
             configuration.ShowPreviewsForAttachedImageFilesCount = 2;
             configuration.Save();
+            // A save cut short leaves a partial temporary file beside the saved one, which stays what is read.
+            var temporaryFileName = AssemblyUtils.GetApplicationDataFileName(null, ImConfiguration.FileTitle) + FileUtils.TempFileExtension;
+            File.WriteAllText(temporaryFileName, "<Im");
 
             var loaded = ImConfiguration.Load();
+            File.Delete(temporaryFileName);
             Assert.Equal(fileName, loaded.LastOpenedStorehouseFileName);
             Assert.Equal(2, loaded.ShowPreviewsForAttachedImageFilesCount);
             Assert.Equal(configuration.ActionServiceListenerTemplate.ProcessingPort, loaded.ActionServiceListenerTemplate.ProcessingPort);
