@@ -43,6 +43,7 @@ namespace Solrovex.Kernel {
     }
 
     private DateTime _Time;
+    [SD]
     public DateTime Time {
       get {
         return _Time;
