@@ -211,9 +211,9 @@ namespace Solrovex.Kernel {
 					// logging is on.
 					if (save || logRecord.Mode != LogRecordModes.Info || !logRecord.IsDebug || observedDebug)
 						Trace.WriteLine(message);
-					// Debug records never go to the file here, whatever the save flag; non-debug
+					// Debug records go to the file only when SaveDebugMessages is set; non-debug
 					// records are written when saved or not Info.
-					if (!logRecord.IsDebug && (save || logRecord.Mode != LogRecordModes.Info || (observedDebug && SaveDebugMessages)))
+					if ((!logRecord.IsDebug && (save || logRecord.Mode != LogRecordModes.Info)) || (observedDebug && SaveDebugMessages))
 						WriteToFile(message);
 					// Listeners never hear about debug Info records, nor about records carrying a
 					// critical exception.
