@@ -310,7 +310,7 @@ namespace Solrovex.Kernel
             // kind for ParseExact.
             if (type == typeof(DateTime)) { return ((DateTime)data).ToString(ScalarEncoderTimeFormat); }
             // For example, one day and two hours is written as "1T02:00:00.0000000".
-            if (type == typeof(TimeSpan)) { return ((TimeSpan)data).ToString(ScalarEncoderTimeSpanFormat); }
+            if (type == typeof(TimeSpan)) { TimeSpan timeSpan = (TimeSpan)data; return (timeSpan < TimeSpan.Zero ? "-" : "") + timeSpan.ToString(ScalarEncoderTimeSpanFormat); }
             if (type == typeof(Boolean)) { return data.ToString(); }
 
             if (type.IsEnum) { return data.ToString(); }
@@ -413,6 +413,7 @@ namespace Solrovex.Kernel
             // RoundtripKind brings back the Utc, Local or Unspecified kind from the K suffix.
             if (contentType == typeof(DateTime)) return DateTime.ParseExact(text, ScalarEncoderTimeFormat, null, System.Globalization.DateTimeStyles.RoundtripKind);
 
+            if (contentType == typeof(TimeSpan) && text.StartsWith("-", StringComparison.Ordinal)) return TimeSpan.ParseExact(text.Substring(1), ScalarEncoderTimeSpanFormat, null, TimeSpanStyles.AssumeNegative);
             if (contentType == typeof(TimeSpan)) return TimeSpan.ParseExact(text, ScalarEncoderTimeSpanFormat, null);
 
             // Any text other than true.ToString(), compared by TextUtils.Equals, becomes false
