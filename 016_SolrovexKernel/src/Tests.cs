@@ -33,9 +33,9 @@ namespace Solrovex.Kernel
             {
                 if (IsTest(type))
                 {
-                    // CreateInstance(Type) needs a public parameterless constructor, so a type
-                    // accepted only through its non-public constructor fails here.
-                    var test = (Test)Activator.CreateInstance(type);
+                    // The parameterless constructor may be non-public, so CreateInstance is
+                    // allowed to use it.
+                    var test = (Test)Activator.CreateInstance(type, true);
                     // The key comes from GetKey, so two tests with the same SortKey meet in one
                     // sorted list.
                     tests.Add(test);
