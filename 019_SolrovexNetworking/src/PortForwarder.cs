@@ -199,21 +199,24 @@ namespace Solrovex.Networking
             // "...WANIPConnection:1#AddPortMapping".
             request.Headers.Add("SOAPACTION", string.Format("\"urn:schemas-upnp-org:service:WANIPConnection:1#{0}\"", action));
 
-            var stream = request.GetRequestStream();
-            stream.Write(messageData, 0, messageData.Length);
+            using (var stream = request.GetRequestStream())
+                stream.Write(messageData, 0, messageData.Length);
 
-            var response = request.GetResponse() as HttpWebResponse;
+            XmlDocument result;
 
-            // A reply of unknown length (-1) is rejected, the same as an empty one or a non-OK
-            // status.
-            if (response.ContentLength <= 0 || response.StatusCode != HttpStatusCode.OK)
-                throw new ValidationException(string.Format("The request to the URL \"{0}\" has returned the state code {1}.", url, response.StatusCode));
+            using (var response = request.GetResponse() as HttpWebResponse)
+            {
+                // A reply of unknown length (-1) is rejected, the same as an empty one or a non-OK
+                // status.
+                if (response.ContentLength <= 0 || response.StatusCode != HttpStatusCode.OK)
+                    throw new ValidationException(string.Format("The request to the URL \"{0}\" has returned the state code {1}.", url, response.StatusCode));
 
-            // With no resolver, the parser does not fetch external DTDs or entities named in the
-            // router's XML.
-            var result = new XmlDocument { XmlResolver = null };
+                // With no resolver, the parser does not fetch external DTDs or entities named in the
+                // router's XML.
+                result = new XmlDocument { XmlResolver = null };
 
-            result.Load(response.GetResponseStream());
+                result.Load(response.GetResponseStream());
+            }
 
             LogManager.DebugAddFormat("Response \"{0}\":\n\n{1}", System.Reflection.MethodBase.GetCurrentMethod().Name, result.OuterXml);
 
@@ -299,8 +302,8 @@ namespace Solrovex.Networking
             // Rejects port 0; the upper bound always holds for a ushort.
             ValidationUtils.Integer(port, 1, ushort.MaxValue, nameof(port), null, null);
 
-            // protocol.ToString() gives the enum name, e.g. "Tcp" or "Udp".
-            var message = string.Format(Resources.AddRule, port, protocol.ToString(), NetworkingUtils.GetLocalIpAddressForPortForwarding(), description);
+            // The enum name is sent in upper case, e.g. "TCP" or "UDP".
+            var message = string.Format(Resources.AddRule, port, protocol.ToString().ToUpperInvariant(), NetworkingUtils.GetLocalIpAddressForPortForwarding(), description);
 
             MakeRequest(ServiceUrl, message, "AddPortMapping");
         }
@@ -315,7 +318,7 @@ namespace Solrovex.Networking
 
             ValidationUtils.Integer(port, 1, ushort.MaxValue, nameof(port), null, null);
 
-            var message = string.Format(Resources.RemoveRule, port, protocol.ToString());
+            var message = string.Format(Resources.RemoveRule, port, protocol.ToString().ToUpperInvariant());
 
             MakeRequest(ServiceUrl, message, "DeletePortMapping");
         }
