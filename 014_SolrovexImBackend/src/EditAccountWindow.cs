@@ -196,7 +196,7 @@ namespace Solrovex.ImBackend
 			// Checked after all field validation. A ticked box with an approval that does not
 			// permit command lines blocks saving.
 			if (this.RemotePeerMayRunLocalCommandLinesCheckBox.IsChecked == true && !tallyApproval.RemotePeerMayRunLocalCommandLines())
-				throw new ValidationException(string.Format("In order for the remote peer to be allowed to run command lines on the local computer (by sending letters whose messages are used as command lines), its tally approval must be at least \"{0}\".", TallyApprovals.Normal));
+				throw new ValidationException(string.Format("In order for the remote peer to be allowed to run command lines on the local computer (by sending letters whose messages are used as command lines), its tally approval must be at least \"{0}\".", TallyApprovals.White));
 		}
 	}
 }
