@@ -8,9 +8,9 @@ namespace Solrovex.StarkDocuments
 		#region construction and destruction
 
 		/// <summary>
-		/// Static, so every EmoticonManager instance shares and overwrites one configuration.
+		/// Each EmoticonManager instance holds its own configuration.
 		/// </summary>
-		private static EmoticonManagerConfiguration _Configuration;
+		private EmoticonManagerConfiguration _Configuration;
 
 		protected EmoticonManager()
 		{
