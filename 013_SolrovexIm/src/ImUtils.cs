@@ -126,7 +126,7 @@ namespace Solrovex.Im
             {
                 if (applicationModel.Configuration.AutoStartStorehouseWithApplication)
                 {
-                    Boolean storehouseIsOpen = OpenStorehouse(applicationModel, false, "0123456789");
+                    Boolean storehouseIsOpen = OpenStorehouse(applicationModel, false, ImBackendConsts.StorehousePasswordDef);
 
                     // When started by autostart, the window is hidden after opening.
                     if (AutoStartUtils.IsAutoStarting(applicationModel.CommandLineParameters))
