@@ -74,7 +74,7 @@ namespace Solrovex.Tests
             // Started by Windows: App passes the command line less the program's name.
             var model = new StartingApplicationModel(new[] { "-AutoStart" });
             Assert.True(AutoStartUtils.IsAutoStarting(model.CommandLineParameters));
-            // No router here (PLAN.md).
+            // No router here.
             model.Configuration.ActionProcessor.ForwardPorts = false;
 
             // A storehouse created before, with the password the start opens it with.

@@ -322,7 +322,7 @@ namespace Solrovex.Tests
             Until(() => Alice.Letters().Contains("Outbound " + ActionProcessingStates.MustRetry + " Are you there?"), 30);
             Assert.Equal(1, Alice.Requests());
             Bob.Start(true);
-            // L20: sending to Bob is retried as soon as possible, at the client's next look at its queue.
+            // Sending to Bob is retried as soon as possible, at the client's next look at its queue.
             Alice.RetrySending();
             Until(() => Bob.Letters().Contains("Inbound " + ActionProcessingStates.Completed + " Are you there?"), 75);
             Until(() => Alice.Letters().Contains("Outbound " + ActionProcessingStates.Sent + " Are you there?"), 20);
