@@ -88,15 +88,7 @@ namespace Solrovex.Kernel {
 
       foreach (object value in Values) {
         byte[] bytes = value as byte[];
-        if (bytes != null) {
-          int bytesHash = bytes.Length;
-          foreach (byte b in bytes) {
-            bytesHash = unchecked(bytesHash * 31 + b);
-          }
-          result = result | bytesHash;
-        } else {
-          result = result | value.GetHashCode();
-        }
+        result = result | (bytes != null ? BufferComparer.Instance.GetHashCode(bytes) : value.GetHashCode());
       }
 
       return result;
@@ -125,11 +117,7 @@ namespace Solrovex.Kernel {
           throw new ValidationException(string.Format("The types of the compared values of the tuples are different: \"{0}\" and \"{1}\".", type1.FullName, type2.FullName));
         }
 
-        if (type1 == typeof(byte[])) {
-          if (BufferUtils.Compare((byte[])value1, (byte[])value2) != 0) {
-            return false;
-          }
-        } else if (!value1.Equals(value2)) {
+        if (type1 == typeof(byte[]) ? !BufferComparer.Instance.Equals((byte[])value1, (byte[])value2) : !value1.Equals(value2)) {
           return false;
         }
       }
