@@ -506,12 +506,6 @@ namespace Solrovex.Kernel
 
             foreach (var sourceFileName in sourceFolderFileNames)
             {
-                // The extension filter is applied to file names only; folders are always processed.
-                if (!Directory.Exists(sourceFileName) && !HasExtension(sourceFileName, filterFileExtensions))
-                {
-                    continue;
-                }
-
                 if (Directory.Exists(sourceFileName))
                 {
                     // Folders are copied with their own name, keeping only image files, whatever
@@ -521,6 +515,12 @@ namespace Solrovex.Kernel
                         destinationFolderName,
                         true,
                         FileExtensions.ImageFile);
+                    continue;
+                }
+
+                // The extension filter is applied to file names only; folders are always processed.
+                if (!HasExtension(sourceFileName, filterFileExtensions))
+                {
                     continue;
                 }
 
