@@ -82,7 +82,8 @@ namespace Solrovex.ApplicationDocuments
             foreach (AccountOrRequestSpeckle item in this)
             {
                 // Both fingerprints must match; the first such entry in sort order is returned.
-                if (item.LocalUpnFingerprint.Equals(localUpnFingerprint) && item.RemoteUpnFingerprint.Equals(remoteUpnFingerprint))
+                // Account requests hold no account fingerprints and are passed over.
+                if (item.RefersRealAccount() && item.LocalUpnFingerprint.Equals(localUpnFingerprint) && item.RemoteUpnFingerprint.Equals(remoteUpnFingerprint))
                     return item;
             }
 
