@@ -456,7 +456,7 @@ namespace Solrovex.ActionProcessor
                 // downgraded.
                 actionRequest.HasExpired(tally.ActionRequestValidity, true);
 
-                // The peer is marked mischievous, which blocks later presenter exports to it.
+                // The peer is marked mischievous, which leaves it only anonymous requests.
                 tally.Approval = TallyApprovals.Mischievous;
 
                 transaction.UpdateSheaf(tally, nameof(ProcessingIdentityContainers));

@@ -5,7 +5,7 @@ using Solrovex.Kernel;
 namespace Solrovex.PeerDocuments
 {
     /// <summary>
-    /// Approval thresholds: below Yellow is blocked, Green and above is known, White and above may
+    /// Approval thresholds: below Red is blocked, Green and above is known, White and above may
     /// run local command lines; these depend on the order of TallyApprovals values.
     /// </summary>
     public static class PeerDocumentsUtils
@@ -14,7 +14,7 @@ namespace Solrovex.PeerDocuments
 
         public static bool IsBlockedPeer(this TallyApprovals approval)
         {
-            return approval < TallyApprovals.Yellow;
+            return approval < TallyApprovals.Red;
         }
 
 

@@ -39,8 +39,9 @@ public enum TallyApprovals
 	/// </summary>
 ,	White
 	/// <summary>
-	/// The names callers use for the approvals above: a mischievous or untrusted peer is blocked,
-	/// a pending, normal or cordial one may use the services, an accepted one is known.
+	/// The names callers use for the approvals above: a mischievous or untrusted peer may send
+	/// only anonymous requests, a pending, normal or cordial one may use the services, an
+	/// accepted one is known.
 	/// </summary>
 ,	Mischievous = Red
 ,	UntrustedPeer = Red

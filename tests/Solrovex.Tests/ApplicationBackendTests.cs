@@ -111,6 +111,11 @@ namespace Solrovex.Tests
             Assert.True(aliceTally.RemoteUpn.Fingerprint.Equals(alice.Vault.LocalUpnFingerprint));
             Assert.Equal("Bob Example", bobVault.EntityName);
 
+            // A Red peer is not blocked (PeerDocumentsConsts.NotBlockedAccountTallyApprovalMin) and gets the vault's
+            // presenter; a Suspended one gets none.
+            TestStorehouse.Run(alice.Provider, t => ActionProcessorStorehouseUtils.GetPresenter(t, Pool.GetMacAlg(), Pool.GetAsymmSigningPadding(), alice.Vault, TallyApprovals.Red, Pool.GetHashSerializer(false)));
+            Assert.Throws<FatalCrossServiceException>(() => TestStorehouse.Run(alice.Provider, t => ActionProcessorStorehouseUtils.GetPresenter(t, Pool.GetMacAlg(), Pool.GetAsymmSigningPadding(), alice.Vault, TallyApprovals.Suspended, Pool.GetHashSerializer(false))));
+
             // A vault's own presenter makes no account.
             Assert.ThrowsAny<ValidationException>(() => AddAccountWithPresenterOf(alice, alice));
         }
@@ -146,7 +151,13 @@ namespace Solrovex.Tests
             Assert.Equal(4, updated);
             Assert.Equal((0, 4, 1), (ApplicationBackendStorehouse.CountLetterSpeckles(provider, Main), ApplicationBackendStorehouse.CountLetterSpeckles(provider, Archive), ApplicationBackendStorehouse.CountLetterSpeckles(provider, Favorite)));
 
+            // The accounts list holds a pending account request too (to a typed-in UPN whose text sorts first): the
+            // letters' accounts are found past it.
+            var upn = new Upn(Pool.GetUpnAlg(AlgorithmSecurityLevel.Normal), 4201, new byte[16]);
+            var request = ApplicationBackendStorehouse.QueueCreateAccount(provider, vault.ProcessingIdentity, upn, null, TallyApprovals.UserApproved, new AlternativePeerAddress(),
+                Pool.GetMacAlg(), Pool.GetAsymmSigningPadding(), Pool.GetHashSerializer(false));
             ApplicationBackendStorehouse.GetLettersAsText(provider, Archive, ApplicationBackendStorehouse.CollectAccountAndRequestSpeckles(provider), null, out var text, out var processed);
+            ApplicationBackendStorehouse.DeleteAccountRequest(provider, request, new DummyActionServiceManager(), new DummyActionClientManager());
             Assert.Equal(4, processed);
             for (var i = 1; i <= 4; i++)
                 Assert.Contains(string.Format(": Alice Example -> Bob Example ({0})\nLetter {1}\n\n", alias, i), text);
